@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Http;
 using System.Security;
 using Microsoft.Exchange.WebServices.Data.Credentials;
@@ -50,7 +51,7 @@ namespace office365lib
         }
         public string SetAuthenticationScope(string emailAddress)
         {
-            string autoDiscoverData = "https://outlook.office365.com/autodiscover/autodiscover.json/v1.0/" + emailAddress + "?Protocol=EWS";
+            string autoDiscoverData = ConfigurationManager.AppSettings["AutodiscoverUrl"] + emailAddress + "?Protocol=EWS";
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (compatible; AcmeInc/1.0)");

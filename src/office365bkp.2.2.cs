@@ -2,7 +2,6 @@ using Microsoft.Exchange.WebServices.Data;
 using Ionic.Zip;
 using System.Dynamic;
 using System.Net.Http.Headers;
-using System.Management.Automation;
 using Microsoft.Identity.Client;
 using System.Security.Principal;
 using System.Collections;

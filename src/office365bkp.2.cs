@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using office365lib;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
-using System.Management.Automation;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing;
 using System.Linq;

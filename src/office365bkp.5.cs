@@ -4,15 +4,12 @@ using System.Text;
 using System.Xml;
 using System.Runtime.InteropServices;
 
-using System.Management.Automation.Runspaces;
 using Microsoft.Exchange.WebServices;
 using Microsoft.Exchange.WebServices.Data;
 using System.Linq;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Reflection;
-using System.Management.Automation;
 using System.Collections.Concurrent;
 using Microsoft.Identity.Client;
 using office365lib;
@@ -29,7 +26,7 @@ namespace office365lib
             try
             {
 
-                FolderClass f = folder.FolderClass;
+                string f = folder.FolderClass;
                 string sf = folder.DisplayName;
 
                 long offset = 0;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Dynamic;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Management.Automation;
 namespace office365lib
 {
     public partial class office365bkp

@@ -9,7 +9,6 @@ using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Text;
-using System.Management.Automation;
 using Microsoft.Identity.Client;
 using System.Xml;
 using System.Runtime.Serialization.Formatters.Binary;
