@@ -18,7 +18,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum BasePropertySet { FirstClassProperties }
     public enum MapiPropertyType { String, Integer }
     public enum DefaultExtendedPropertySet { Address, Appointment }
-    public enum Importance { Low, Normal, High }
+    public enum Importance { Normal, Low, High }
     public enum Sensitivity { Normal, Personal, Private, Confidential }
     public enum TaskStatus { NotStarted, InProgress, Completed, WaitingOnOthers, Deferred }
     public enum AppointmentType { Single, Occurrence, Exception, RecurringMaster }
