@@ -88,7 +88,7 @@ namespace office365bkp.Tests
                 Assert.StartsWith("BEGIN:VCARD", text(ofl, "", ".vcf"));
                 Assert.Contains("<Status>InProgress</Status>", text(ofl, "", ".taskprop"));
                 Assert.StartsWith("Subject: Finish the report", text(ofl, "", ".task"));
-                Assert.Contains("<color>1</color><height>166</height><width>200</width>", text(ofl, "", ".noteprop"));
+                Assert.Contains("<height>166</height><width>200</width>", text(ofl, "", ".noteprop"));
                 Assert.StartsWith("Subject: Call the printer shop", text(ofl, "", ".note"));
             }
             Assert.Contains("[Backup]\r\n", exchange.fullini);

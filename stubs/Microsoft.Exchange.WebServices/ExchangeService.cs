@@ -36,7 +36,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Id = id;
         }
 
-        public string Id { get; set; }
+        internal string Id { get; set; }
     }
 
     public class Mailbox
@@ -46,7 +46,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Address = address;
         }
 
-        public string Address { get; set; }
+        internal string Address { get; set; }
     }
 
     public class ItemId
@@ -104,7 +104,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Offset = offset;
         }
 
-        public int PageSize { get; set; }
+        internal int PageSize { get; set; }
         public int Offset { get; set; }
     }
 
@@ -115,7 +115,7 @@ namespace Microsoft.Exchange.WebServices.Data
             PageSize = pageSize;
         }
 
-        public int PageSize { get; set; }
+        internal int PageSize { get; set; }
     }
 
     public class FindItemsResults<TItem> : IEnumerable<TItem>

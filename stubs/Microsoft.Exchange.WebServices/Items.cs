@@ -29,16 +29,16 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class PropertyDefinition : PropertyDefinitionBase
     {
+        private string name;
+
         internal PropertyDefinition(string name)
         {
-            Name = name;
+            this.name = name;
         }
-
-        public string Name { get; private set; }
 
         public override string ToString()
         {
-            return Name;
+            return name;
         }
     }
 
@@ -131,7 +131,7 @@ namespace Microsoft.Exchange.WebServices.Data
             Content = content;
         }
 
-        public string CharacterSet { get; set; }
+        internal string CharacterSet { get; set; }
         public byte[] Content { get; set; }
     }
 
