@@ -259,9 +259,10 @@ namespace ExchangeStandIn
         // a stored item, or an occurrence of a recurring master; null for an unknown id
         static JObject lookup(string id)
         {
-            if (stored(id) != null)
+            JObject item = stored(id);
+            if (item != null)
             {
-                return output(stored(id));
+                return output(item);
             }
             int index;
             JObject series = occurrencemaster(id, out index);
