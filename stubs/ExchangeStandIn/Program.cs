@@ -348,7 +348,8 @@ namespace ExchangeStandIn
 
         static JObject occurrence(JObject series, int index)
         {
-            if (deleted(series, index) || !occurrences(series).Any(occurrence => occurrence.Key == index))
+            KeyValuePair<int, DateTime> found = occurrences(series).FirstOrDefault(occurrence => occurrence.Key == index);
+            if (found.Key == 0 || deleted(series, index))
             {
                 throw new Exception("Occurrence index is out of recurrence range or deleted: " + index);
             }
@@ -356,7 +357,7 @@ namespace ExchangeStandIn
             item.Remove("Recurrence");
             item["Id"] = occurrenceid(series, index);
             item["AppointmentType"] = modified(series, index) == null ? "Occurrence" : "Exception";
-            item["Start"] = occurrenceinfo(series, occurrences(series).First(occurrence => occurrence.Key == index))["Start"];
+            item["Start"] = occurrenceinfo(series, found)["Start"];
             return item;
         }
 
