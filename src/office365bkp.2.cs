@@ -77,7 +77,7 @@ namespace office365lib
                                 {
                                     Item item = getItemResponse.Item;
                                     string itemclass = item.ItemClass;
-                                    if (itemclass.ToLower().Contains("ipm.note"))
+                                    if (itemclass.ToLower().Contains("ipm.stickynote"))
                                     {
                                         Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
                                     }
@@ -102,9 +102,11 @@ namespace office365lib
                                             Write_trace("Entered ipm.schedule.meeting in task");
                                             Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
-
+                                            error = ex.Message;
+                                            CheckForErrors(ex.Message);
+                                            Write_trace("Error in meeting " + ex.ToString());
                                         }
 
                                     }
@@ -146,6 +148,8 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    error = ex.Message;
+                                    CheckForErrors(ex.Message);
                                 }
                             }
                         }
@@ -275,9 +279,11 @@ namespace office365lib
                                             Write_trace("Entered ipm.schedule.meeting in task");
                                             Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
-
+                                            error = ex.Message;
+                                            CheckForErrors(ex.Message);
+                                            Write_trace("Error in meeting " + ex.ToString());
                                         }
                                         
                                     }
@@ -319,6 +325,8 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    error = ex.Message;
+                                    CheckForErrors(ex.Message);
                                 }
                             }
                         }
@@ -450,9 +458,11 @@ namespace office365lib
                                             Write_trace("Entered ipm.schedule.meeting in task");
                                             Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
                                         }
-                                        catch (Exception)
+                                        catch (Exception ex)
                                         {
-
+                                            error = ex.Message;
+                                            CheckForErrors(ex.Message);
+                                            Write_trace("Error in meeting " + ex.ToString());
                                         }
                                         
                                     }
@@ -494,6 +504,8 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    error = ex.Message;
+                                    CheckForErrors(ex.Message);
                                 }
                             }
                         }
@@ -595,7 +607,7 @@ namespace office365lib
                             {
                                 Item item = getItemResponse.Item;
                                 string itemclass = item.ItemClass;
-                                if (itemclass.ToLower().Contains("ipm.note"))
+                                if (itemclass.ToLower().Contains("ipm.stickynote"))
                                 {
                                     Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
                                 }
@@ -649,6 +661,8 @@ namespace office365lib
                             catch (Exception ex)
                             {
                                 Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                error = ex.Message;
+                                CheckForErrors(ex.Message);
                             }
                         }
                     }

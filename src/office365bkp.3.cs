@@ -41,7 +41,7 @@ namespace office365lib
                     try
                     {
                         yomigivenname = newitemcal.CompleteName.YomiGivenName;
-                        extendedproperties += yomigivenname + "</yomigivenname>";
+                        extendedproperties += System.Security.SecurityElement.Escape(yomigivenname) + "</yomigivenname>";
                     }
                     catch (Exception)
                     {
@@ -52,7 +52,7 @@ namespace office365lib
                     {
                         extendedproperties += "<yomisurname>";
                         yomisurname = newitemcal.CompleteName.YomiSurname;
-                        extendedproperties += yomisurname + "</yomisurname>";
+                        extendedproperties += System.Security.SecurityElement.Escape(yomisurname) + "</yomisurname>";
                     }
                     catch (Exception)
                     {
@@ -64,7 +64,7 @@ namespace office365lib
                     if (newitemcal.TryGetProperty(hobbydef, out hobbyvalue))
                     {
                         hobby = hobbyvalue.ToString();
-                        extendedproperties += hobby + "</hobby>";
+                        extendedproperties += System.Security.SecurityElement.Escape(hobby) + "</hobby>";
                     }
                     else
                     {
@@ -76,7 +76,7 @@ namespace office365lib
                     if (newitemcal.TryGetProperty(schooldef, out schoolvalue))
                     {
                         school = schoolvalue.ToString();
-                        extendedproperties += school + "</school>";
+                        extendedproperties += System.Security.SecurityElement.Escape(school) + "</school>";
                     }
                     else
                     {
@@ -87,7 +87,7 @@ namespace office365lib
                     if (newitemcal.TryGetProperty(locationdef, out locationvalue))
                     {
                         location = locationvalue.ToString();
-                        extendedproperties += location + "</location>";
+                        extendedproperties += System.Security.SecurityElement.Escape(location) + "</location>";
                     }
                     else
                     {
@@ -248,7 +248,7 @@ namespace office365lib
                 object NoteYvalue = null;
                 if (emailMessage.TryGetProperty(extendedPropertyNoteColor, out val))
                 {
-                    string value = "1";
+                    string value = val.ToString();
                     colorheightwidth += value + "</color>";
                 }
                 else
@@ -366,7 +366,8 @@ namespace office365lib
             }
             catch (Exception ex)
             {
-
+                Write_trace("Error in addcalendarattachment " + ex.ToString());
+                CheckForErrors(ex.Message);
             }
             return false;
         }
@@ -424,6 +425,8 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in GetAttachmentsFromEmail " + ex.ToString());
+                CheckForErrors(ex.Message);
             }
             return attachments;
         }

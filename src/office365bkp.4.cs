@@ -45,7 +45,7 @@ namespace office365lib
                 }
                 catch (Exception e) { PInfo += "</duedate>"; }
                 string subject = task.Subject;
-                PInfo += "<subject>" + subject + "</subject>";
+                PInfo += "<subject>" + System.Security.SecurityElement.Escape(subject) + "</subject>";
                 try
                 {
                     PInfo += "<txtbody>";
@@ -70,7 +70,7 @@ namespace office365lib
                     {
                         for (int i = 0; i < stringList.Count; i++)
                         {
-                            listWithComma += ";" + stringList[i];
+                            listWithComma += ";" + System.Security.SecurityElement.Escape(stringList[i]);
                         }
                     }
                     PInfo += listWithComma + "</Listcomp>";
@@ -96,7 +96,7 @@ namespace office365lib
                 {
                     PInfo += "<owner>";
                     string Owner = task.Owner;
-                    PInfo += Owner + "</owner>";
+                    PInfo += System.Security.SecurityElement.Escape(Owner) + "</owner>";
 
                 }
                 catch (Exception e) { PInfo += "</owner>"; }
@@ -112,7 +112,7 @@ namespace office365lib
                 {
                     PInfo += "<LastModifiedName>";
                     string LastModifiedName = task.LastModifiedName;
-                    PInfo += LastModifiedName + "</LastModifiedName>";
+                    PInfo += System.Security.SecurityElement.Escape(LastModifiedName) + "</LastModifiedName>";
 
                 }
                 catch (Exception e) { PInfo += "</LastModifiedName>"; }
@@ -120,7 +120,7 @@ namespace office365lib
                 {
                     PInfo += "<Billing>";
                     string billingInformation = task.BillingInformation;
-                    PInfo += billingInformation + "</Billing>";
+                    PInfo += System.Security.SecurityElement.Escape(billingInformation) + "</Billing>";
 
                 }
                 catch (Exception e) { PInfo += "</Billing>"; }
@@ -136,11 +136,11 @@ namespace office365lib
                 {
                     PInfo += "<Mileage>";
                     string Mileage = task.Mileage;
-                    PInfo += Mileage + "</Mileage>";
+                    PInfo += System.Security.SecurityElement.Escape(Mileage) + "</Mileage>";
 
                 }
                 catch (Exception e)
-                { }
+                { PInfo += "</Mileage>"; }
                 try
                 {
                     PInfo += "<ReminderDueBy>";
@@ -177,7 +177,7 @@ namespace office365lib
                 {
                     PInfo += "<DisplayCc>";
                     string display_Cc = task.DisplayCc;
-                    PInfo += display_Cc + "</DisplayCc>";
+                    PInfo += System.Security.SecurityElement.Escape(display_Cc) + "</DisplayCc>";
 
                 }
                 catch (Exception e) { PInfo += "</DisplayCc>"; }
@@ -185,10 +185,10 @@ namespace office365lib
                 {
                     PInfo += "<DisplayTo>";
                     string display_To = task.DisplayTo;
-                    PInfo += display_To + "</DisplayTo>";
+                    PInfo += System.Security.SecurityElement.Escape(display_To) + "</DisplayTo>";
 
                 }
-                catch (Exception e) { PInfo += "</DisplayCc>"; }
+                catch (Exception e) { PInfo += "</DisplayTo>"; }
                 Recurrence recurrence = task.Recurrence;
                 if (recurrence != null)
                 {
@@ -224,13 +224,13 @@ namespace office365lib
 
                     }
                     catch (Exception e)
-                    { }
+                    { PInfo += "</sensisitivity>"; }
                 }
 
                 try
                 {
                     PInfo += "<LastModifiedtime>";
-                    string LastModifiedtime = task.LastModifiedName.ToString();
+                    string LastModifiedtime = task.LastModifiedTime.ToString();
                     PInfo += LastModifiedtime + "</LastModifiedtime>";
 
                 }
@@ -239,7 +239,7 @@ namespace office365lib
                 {
                     PInfo += "<LastModifiedName>";
                     string LastModifiedName = task.LastModifiedName.ToString();
-                    PInfo += LastModifiedName + "</LastModifiedName>";
+                    PInfo += System.Security.SecurityElement.Escape(LastModifiedName) + "</LastModifiedName>";
 
                 }
                 catch (Exception e) { PInfo += "</LastModifiedName>"; }
@@ -305,7 +305,7 @@ namespace office365lib
                         try
                         {
                     var contype = item.ItemClass;
-                    if (contype.ToLower().Contains("ipm.note"))
+                    if (contype.ToLower().Contains("ipm.stickynote"))
                     {
                             try
                             {
@@ -352,10 +352,10 @@ namespace office365lib
                         }
                         }
                         catch (Exception e)
-                        { }
+                        { error = e.Message; CheckForErrors(e.Message); Write_trace("Single item failure in Exportonbatchfailure " + e.ToString()); }
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e) { error = e.Message; CheckForErrors(e.Message); Write_trace("Error in Exportonbatchfailure " + e.ToString()); }
         }
 
         public static void Exportonsingleitem(ref ExchangeService service, ref Folder folder, int offset, string destination_folder, string folderpath, ref string error)
@@ -397,7 +397,7 @@ namespace office365lib
                             props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
                             Exportindividualcontact(ref service, item, ref props, destination_folder, folderpath, ref error);
                         }
-                        else if (contype.ToLower().Contains("ipm.task"))
+                        else if (contype.ToLower().Contains("ipm.task") && !contype.ToLower().Contains("ipm.taskrequest"))
                         {
                             Exportindividualtask(ref service, item, ref props, destination_folder, folderpath, ref error);
                         }
@@ -422,10 +422,10 @@ namespace office365lib
                         }
                     }
                     catch (Exception e)
-                    { }
+                    { error = e.Message; CheckForErrors(e.Message); Write_trace("Single item failure in Exportonsingleitem " + e.ToString()); }
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e) { error = e.Message; CheckForErrors(e.Message); Write_trace("Error in Exportonsingleitem " + e.ToString()); }
         }
         public static void enumerate_getresponse(ref ExchangeService service, ServiceResponseCollection<GetItemResponse> response)
         {
@@ -480,7 +480,7 @@ namespace office365lib
                 try
                 {
                     Write_trace("extra mail item class " + item.ItemClass.ToLower());
-                    EmailMessage message = (EmailMessage)item;
+                    EmailMessage message = EmailMessage.Bind(service, item.Id, new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject));
                     if (message.Subject == null)
                     {
                         writemailbytearray(message.MimeContent.Content, "No Subject", mailcontenttype, destination, displayname, "", item.Id.UniqueId);
@@ -505,7 +505,7 @@ namespace office365lib
                 }
                 }
                 catch (Exception e)
-                { }
+                { error = e.Message; CheckForErrors(e.Message); Write_trace("Error in extramail " + e.ToString()); }
         }
             public static void ExportMAIL(ref ExchangeService service, ref Folder folder,string destination_folder,ref string error)
         {try
@@ -619,6 +619,8 @@ namespace office365lib
                                 catch (Exception e)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", e.Message);
+                                    error = e.Message;
+                                    CheckForErrors(e.Message);
                                 }
                             }
                         }

@@ -33,6 +33,8 @@ namespace office365lib
                 itemnumber = 0;
                 errornumber = 0;
                 string syncstate = null;
+                bool itemfailed = false;
+                string failedstate = null;
 
                 int folderstat = destination_folder.LastIndexOf('\\');
                 if (folderstat > 0)
@@ -95,7 +97,7 @@ namespace office365lib
 
                             if (ic.ChangeType == ChangeType.ReadFlagChange)
                             {
-                                Write_trace("Read flag changes " + ItemSchema.Subject);
+                                Write_trace("Read flag changes " + (ic.Item == null ? "" : ic.Item.Subject));
                             }
                             try
                             {
@@ -130,7 +132,7 @@ namespace office365lib
                                     ItemIdPs = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
                                     Exportindividualcontact(ref service, item, ref ItemIdPs, destination_folder, folder.DisplayName, ref error);
                                 }
-                                else if (itype.ToLower().Contains("ipm.task"))
+                                else if (itype.ToLower().Contains("ipm.task") && !itype.ToLower().Contains("ipm.taskrequest"))
                                 {
                                     Exportindividualtask(ref service, item, ref ItemIdPs, destination_folder, folder.DisplayName, ref error);
                                 }
@@ -158,6 +160,8 @@ namespace office365lib
                             catch (System.Exception e1)
                             {
                                 Write_trace("Error in ExportMailFolder inside getresponse " + e1.Message);
+                                CheckForErrors(e1.Message);
+                                if (!itemfailed) { itemfailed = true; failedstate = syncstate; }
                             }
                         }
                     }
@@ -175,6 +179,10 @@ namespace office365lib
                 }
 
 
+                if (itemfailed)
+                {
+                    syncstate = failedstate;
+                }
                 int fori = destination_folder.LastIndexOf('\\');
                 string log = folder.DisplayName;
                 try
@@ -358,7 +366,7 @@ namespace office365lib
                             {
                                 Item item = getItemResponse.Item;
                                 string itype = item.ItemClass;
-                                if (itype.ToLower().Contains("ipm.note"))
+                                if (itype.ToLower().Contains("ipm.stickynote"))
                                 {
                                     Exportindividualnotes(ref service, item, ref psPropSet, destination, f.DisplayName, ref error);
                                 }
@@ -412,6 +420,8 @@ namespace office365lib
                             catch (Exception ex)
                             {
                                 Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                error = ex.Message;
+                                CheckForErrors(ex.Message);
                             }
                         }
                     }
@@ -560,8 +570,13 @@ namespace office365lib
                         i = destination.LastIndexOf('.');
                         if (i > 0)
                         {
-                            destination = destination.Substring(0, i) + "_" + countzip.ToString() + ".ofl";
-                            countzip++;
+                            string first = destination.Substring(0, i);
+                            destination = first + "_" + countzip.ToString() + ".ofl";
+                            if (File.Exists(destination) && new FileInfo(destination).Length >= 524288000)
+                            {
+                                countzip++;
+                                destination = first + "_" + countzip.ToString() + ".ofl";
+                            }
                         }
                     }
                 }
@@ -626,6 +641,7 @@ namespace office365lib
                         }
                         catch (System.Exception e1)
                         {
+                            throw;
                         }
                     }
                     zip.Save();
@@ -746,7 +762,7 @@ namespace office365lib
                                     Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-taskprop");
                                 }
                             }
-                            if (mailformat == ".vcf")
+                            else if (mailformat == ".vcf")
                             {
                                 try
                                 {
@@ -799,6 +815,7 @@ namespace office365lib
                         }
                         catch (System.Exception e1)
                         {
+                            throw;
                         }
                     }
 

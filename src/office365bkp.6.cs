@@ -62,6 +62,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in Write_splitfld " + ex.ToString());
             }
         }
         public static void writemailbytearray(byte[] content, string subjectname, string mailformat, string destination, string folderpath, string AttendeeeString = "", string itemid = "")
@@ -234,7 +235,7 @@ namespace office365lib
                             Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + mailformat);
                         }
                         catch (Exception xx)
-                        { }
+                        { throw; }
                     }
                     zip.Save();
                     zipcount = 0;
@@ -291,6 +292,7 @@ namespace office365lib
                     {
                         if (ex.ToString().Contains("There is not enough space on the disk"))
                         {
+                            nErrorcount = 5001;
                             if (nErrorcount >= nCount)
                             {
                                 Environment.Exit(1);
@@ -353,7 +355,7 @@ namespace office365lib
                         {
                             Item item = response.Item;
                             string strItemClass = item.ItemClass;
-                            if (strItemClass.ToLower().Contains("ipm.note"))
+                            if (strItemClass.ToLower().Contains("ipm.stickynote"))
                             {
                                 try
                                 {
@@ -420,6 +422,8 @@ namespace office365lib
                         {
                             Console.WriteLine("Exception while getting a message: {0}",
                                             exc.Message);
+                            error = exc.Message;
+                            CheckForErrors(exc.Message);
                         }
                     }
                 }
@@ -515,7 +519,7 @@ namespace office365lib
                                 {
                                     Item item = response.Item;
                                     string strItemClass = item.ItemClass;
-                                    if (strItemClass.ToLower().Contains("ipm.note"))
+                                    if (strItemClass.ToLower().Contains("ipm.stickynote"))
                                     {
                                         try
                                         {
@@ -563,7 +567,7 @@ namespace office365lib
 
                                             if (email.Subject == null)
                                             {
-                                                writemailbytearray(email.MimeContent.Content, "email1.Subject", ".eml", destination_folder, parentfolderdisplay, "", item.Id.UniqueId);
+                                                writemailbytearray(email.MimeContent.Content, "No Subject", ".eml", destination_folder, parentfolderdisplay, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
@@ -593,6 +597,8 @@ namespace office365lib
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}",
                                                     exc.Message);
+                                    error = exc.Message;
+                                    CheckForErrors(exc.Message);
                                 }
                             }
                         }

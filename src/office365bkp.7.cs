@@ -32,6 +32,8 @@ namespace office365lib
                 ItemView viewX = new ItemView(100);
                 string ewsFolderPath = "";
                 string folderstate = null;
+                bool itemfailed = false;
+                string failedstate = null;
                 long offset = 0;
 
                 ewsFolderPath = parentfolderdisplay;
@@ -72,6 +74,7 @@ namespace office365lib
                         break;
                     }
 
+                    iccs = null;
                     PropertySet pps = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.Id, ItemSchema.ItemClass, ItemSchema.Subject });
                     try
                     {
@@ -108,7 +111,7 @@ namespace office365lib
                             {
                                 if (change.ChangeType == ChangeType.ReadFlagChange)
                                 {
-                                    Write_trace("Read flag changes " + ItemSchema.Subject);
+                                    Write_trace("Read flag changes " + (change.Item == null ? "" : change.Item.Subject));
                                 }
                                 // get the item.		
                                 Item item = null;
@@ -143,7 +146,7 @@ namespace office365lib
                                     pps = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.MimeContent, ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass });
                                     Exportindividualcontact(ref service, item, ref pps, destination_folder, parentfolderdisplay, ref error);
                                 }
-                                else if (itemclass.ToLower().Contains("ipm.task"))
+                                else if (itemclass.ToLower().Contains("ipm.task") && !itemclass.ToLower().Contains("ipm.taskrequest"))
                                 {
 
                                     Exportindividualtask(ref service, item, ref pps, destination_folder, parentfolderdisplay, ref error);
@@ -175,6 +178,8 @@ namespace office365lib
                             catch (Exception ex)
                             {
                                 Write_trace("Error in RecursiveExportFolder " + ex.Message);
+                                CheckForErrors(ex.Message);
+                                if (!itemfailed) { itemfailed = true; failedstate = folderstate; }
                             }
                         }
                     }
@@ -196,6 +201,10 @@ namespace office365lib
                 }
                 Write_trace("items backedup " + itemnumber);
                 Write_trace("Completed backup of folder " + parentfolderdisplay);
+                if (itemfailed)
+                {
+                    folderstate = failedstate;
+                }
 
                 ewsFolderPath = parentfolderdisplay;
                 try
@@ -291,7 +300,7 @@ namespace office365lib
 
                     findResults = Contactfol.FindItems(viewX);
 
-                    if (findResults.TotalCount <= 100)
+                    if (findResults.TotalCount <= 0)
                         break;
                     PropertySet pps = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.MimeContent, ItemSchema.ItemClass, ItemSchema.Subject });
 
@@ -325,7 +334,7 @@ namespace office365lib
                                     Item item = getItemResponse.Item;
                                     string itemclass = item.ItemClass;
 
-                                    if (itemclass.ToLower().Contains("ipm.note"))
+                                    if (itemclass.ToLower().Contains("ipm.stickynote"))
                                     {
                                         try
                                         {
@@ -393,6 +402,8 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    error = ex.Message;
+                                    CheckForErrors(ex.Message);
                                 }
                             }
                         }
@@ -663,7 +674,8 @@ namespace office365lib
             }
             catch (Exception ex)
             {
-
+                Write_trace("Error in full_linc " + ex.ToString());
+                CheckForErrors(ex.Message);
             }
 
 
@@ -743,6 +755,7 @@ namespace office365lib
                         catch (Exception save)
                         {
                             Write_trace("error in linc zip " + save.ToString());
+                            filelist.Clear();
                         }
                         Delete_file(filelist);
                         try
@@ -972,7 +985,7 @@ namespace office365lib
             {
                 if (allparts[i] != "")
                 {
-                    if (i == 0)
+                    if (parentFolder == null)
                     {
                         parentFolder = GetTopLevelFolder(allparts[i],folderType, ref m_service);
                         m_currentFolder = parentFolder;
@@ -981,6 +994,10 @@ namespace office365lib
                     {
                         m_currentFolder = GetFolder(parentFolder.Id, allparts[i],folderType, ref m_service);
                         parentFolder = m_currentFolder;
+                    }
+                    if (m_currentFolder == null)
+                    {
+                        return null;
                     }
                 }
 

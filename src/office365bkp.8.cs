@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
 using System.Text;
@@ -30,6 +31,19 @@ namespace office365lib
             ".eml.abchperson", "IPM.AbchPerson", ".eml.distlist", "IPM.DistList", ".eml.file", "IPM.File", ".eml.document", "IPM.Document", ".eml.post", "IPM.Post",
             ".eml.fdocument", "IPM.File.Document", ".eml.report", "IPM.Report", ".eml.rreport", "IPM.Recall.Report", ".eml.remote", "IPM.Remote", ".eml.resend", "IPM.Resend",
             ".eml.sign", "IPM.Note.Secure.Sign" };
+
+        // Metadata.dat holds a Hashtable of strings: no other type is read from it
+        private class metadatabinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(Hashtable).FullName)
+                {
+                    return typeof(Hashtable);
+                }
+                throw new SerializationException("Type not allowed in metadata: " + typeName);
+            }
+        }
 
         public static void CheckForErrors(string error)
         {
@@ -88,6 +102,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                CheckForErrors(ex.Message);
                 Write_trace("Error in DobackupEWS " + ex.ToString());
             }
         }
@@ -103,7 +118,7 @@ namespace office365lib
                 {
                     using (FileStream stream = new FileStream(metadatafile, FileMode.Open, FileAccess.Read))
                     {
-                        metadata = (Hashtable)new BinaryFormatter().Deserialize(stream);
+                        metadata = (Hashtable)new BinaryFormatter { Binder = new metadatabinder() }.Deserialize(stream);
                     }
                 }
                 using (ZipFile zip = ZipFile.Read(restorefile))
@@ -145,7 +160,7 @@ namespace office365lib
                                     Write_trace("Item still in mailbox, not restored " + entry.FileName);
                                     continue;
                                 }
-                                catch (Exception ex)
+                                catch (ServiceResponseException ex) when (ex.ErrorCode == ServiceError.ErrorItemNotFound)
                                 {
                                     Write_trace("Item not in mailbox, restoring " + entry.FileName);
                                 }
@@ -167,6 +182,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                CheckForErrors(ex.Message);
                 Write_trace("Error in Dorestore " + ex.ToString());
             }
         }

@@ -77,7 +77,7 @@ namespace office365lib
                                     var item = response.Item;
 
                                     string strItemtye = item.ItemClass;
-                                    if (strItemtye.ToLower().Contains("ipm.note"))
+                                    if (strItemtye.ToLower().Contains("ipm.stickynote"))
                                     {
                                         Exportindividualnotes(ref service, item, ref propset, destination, parentfoler, ref error);
                                     }
@@ -148,6 +148,8 @@ namespace office365lib
                                 catch (Exception exp)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", exp.Message);
+                                    error = exp.Message;
+                                    CheckForErrors(exp.Message);
                                 }
                             }
                         }
@@ -266,7 +268,7 @@ namespace office365lib
                                     var item = response.Item;
 
                                     string strItemtye = item.ItemClass;
-                                    if (strItemtye.ToLower().Contains("ipm.note"))
+                                    if (strItemtye.ToLower().Contains("ipm.stickynote"))
                                     {
                                         Exportindividualnotes(ref service, item, ref propset, destination, parentfoler, ref error);
 
@@ -336,6 +338,8 @@ namespace office365lib
                                 catch (Exception exp)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", exp.Message);
+                                    error = exp.Message;
+                                    CheckForErrors(exp.Message);
                                 }
                             }
                         }
@@ -453,7 +457,7 @@ namespace office365lib
                                     var item = response.Item;
 
                                     string strItemtye = item.ItemClass;
-                                    if (strItemtye.ToLower().Contains("ipm.note"))
+                                    if (strItemtye.ToLower().Contains("ipm.stickynote"))
                                     {
                                         Exportindividualnotes(ref service, item, ref propset, destination, parentfoler, ref error);
                                     }
@@ -527,6 +531,8 @@ namespace office365lib
                                 catch (Exception exp)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", exp.Message);
+                                    error = exp.Message;
+                                    CheckForErrors(exp.Message);
                                 }
                             }
                         }
@@ -563,7 +569,7 @@ namespace office365lib
                             strFolderClassName = "IPF.Note";
                         write_todestination(destination, foldername, strFolderClassName);
                         Write_trace("Entered backup mails for folder" + foldername);
-                        recursiveExporttaskITEM(ref service, childFolder, destination, foldername, ref error);
+                        recursiveExportJournalITEM(ref service, childFolder, destination, foldername, ref error);
                     }
                     catch (Exception e)
                     {

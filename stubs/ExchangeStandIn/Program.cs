@@ -161,7 +161,7 @@ namespace ExchangeStandIn
             return (JArray)folder[name];
         }
 
-        // gives ids, change numbers and subjects to what has none
+        // gives ids, change numbers, modification times and subjects to what has none
         static void normalize(JObject folder)
         {
             if (folder["Id"] == null)
@@ -180,6 +180,7 @@ namespace ExchangeStandIn
                 {
                     root["LastChange"] = (long)(root["LastChange"] ?? 0) + 1;
                     item["ChangeNumber"] = root["LastChange"];
+                    item["LastModifiedTime"] = item["LastModifiedTime"] ?? DateTime.UtcNow.ToString("o");
                     changed = true;
                 }
                 if (item["Subject"] == null && subject((string)item["MimeContent"]) != null)

@@ -28,6 +28,17 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum ChangeType { Create, Update, Delete, ReadFlagChange }
     public enum SyncFolderItemsScope { NormalItems }
     public enum OffsetBasePoint { Beginning }
+    public enum ServiceError { ErrorItemNotFound }
+
+    public class ServiceResponseException : Exception
+    {
+        internal ServiceResponseException(ServiceError errorCode, string message) : base(message)
+        {
+            ErrorCode = errorCode;
+        }
+
+        public ServiceError ErrorCode { get; private set; }
+    }
 
     public class ImpersonatedUserId
     {
@@ -215,7 +226,7 @@ namespace Microsoft.Exchange.WebServices.Data
             JToken item = call("GetItems", new JObject { ["Ids"] = new JArray(itemId.UniqueId) })[0];
             if (item.Type == JTokenType.Null)
             {
-                throw new Exception("The specified object was not found in the store: " + itemId.UniqueId);
+                throw new ServiceResponseException(ServiceError.ErrorItemNotFound, "The specified object was not found in the store: " + itemId.UniqueId);
             }
             return (JObject)item;
         }

@@ -250,6 +250,11 @@ namespace Microsoft.Exchange.WebServices.Data
             get { return get<string>("LastModifiedName"); }
         }
 
+        public DateTime LastModifiedTime
+        {
+            get { return get<DateTime>("LastModifiedTime"); }
+        }
+
         public Importance Importance
         {
             get { return get<Importance>("Importance"); }
