@@ -80,15 +80,19 @@ namespace office365bkp.Tests
                 Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Inbox/Quarterly figures-") && name.EndsWith(".eml"));
                 Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Inbox/Projects/Project kickoff-") && name.EndsWith(".eml"));
                 Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Inbox/Budget review-") && name.EndsWith(".request.meeting"));
+                Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Inbox/Please file the figures-") && name.EndsWith(".taskrequest"));
+                Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Inbox/Projects/Draft the plan-") && name.EndsWith(".taskrequest"));
                 Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Calendar/Design review-") && name.EndsWith(".ics"));
                 Assert.Contains(ofl.EntryFileNames, name => name.StartsWith("Notes/Team notice-") && name.EndsWith(".eml.post"));
                 Assert.Equal("1. Design\n2. Review\n", text(ofl, "Calendar/Cal-", "-agenda.txt"));
                 Assert.StartsWith("Required =;ann@contoso.com" + Environment.NewLine + "Optional =;bob@contoso.com" + Environment.NewLine + "Attachment =;Calendar/Cal-", text(ofl, "Calendar/Design review-", ".attendee"));
                 Assert.Contains("<yomigivenname>Taro</yomigivenname><yomisurname>Yamada</yomisurname><hobby>Go</hobby>", text(ofl, "", ".vcfprop"));
                 Assert.StartsWith("BEGIN:VCARD", text(ofl, "", ".vcf"));
+                Assert.Contains("<subject>Finish the R&amp;D report</subject>", text(ofl, "", ".taskprop"));
                 Assert.Contains("<Status>InProgress</Status>", text(ofl, "", ".taskprop"));
-                Assert.StartsWith("Subject: Finish the report", text(ofl, "", ".task"));
-                Assert.Contains("<height>166</height><width>200</width>", text(ofl, "", ".noteprop"));
+                Assert.Contains("<LastModifiedtime>" + new DateTime(2026, 2, 11, 8, 0, 0) + "</LastModifiedtime>", text(ofl, "", ".taskprop"));
+                Assert.StartsWith("Subject: Finish the R&D report", text(ofl, "", ".task"));
+                Assert.Contains("<color>3</color><height>166</height><width>200</width>", text(ofl, "", ".noteprop"));
                 Assert.StartsWith("Subject: Call the printer shop", text(ofl, "", ".note"));
             }
             Assert.Contains("[Backup]\r\n", exchange.fullini);
@@ -98,7 +102,7 @@ namespace office365bkp.Tests
             {
                 Assert.Matches("\n" + folder + "=[0-9]+\r\n", exchange.fullini);
             }
-            Assert.Contains("Items backed up: 9", exchange.full);
+            Assert.Contains("Items backed up: 11", exchange.full);
             Assert.True(File.Exists(output + "Metadata.dat"));
 
             string ini = File.ReadAllText(output + "backup.ini");
@@ -128,7 +132,7 @@ namespace office365bkp.Tests
             exchange.run("restore", "client", "secret", "empty@contoso.com", Exchange.windows(exchange.folder + "out/mail.ofl"));
 
             List<string> expected = contents(exchange.mailbox("user@contoso.com"), "", "Late news").OrderBy(line => line, StringComparer.Ordinal).ToList();
-            Assert.Equal(15, expected.Count);
+            Assert.Equal(17, expected.Count);
             Assert.Equal(expected, contents(exchange.mailbox("empty@contoso.com"), "", null).OrderBy(line => line, StringComparer.Ordinal));
         }
 

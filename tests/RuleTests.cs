@@ -1,8 +1,10 @@
+using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Ionic.Zip;
+using Microsoft.Exchange.WebServices.Data;
 using Xunit;
 using static office365bkp.Tests.Exchange;
 
@@ -40,6 +42,61 @@ namespace office365bkp.Tests
             office365lib.office365bkp.write_inilinc(windows(folder), windows(folder + "mail_inc_1.ofl"), windows(folder + "Metadata_inc_1.dat"));
             office365lib.office365bkp.write_inilinc(windows(folder), windows(folder + "mail_inc_2.ofl"), windows(folder + "Metadata_inc_2.dat"));
             Assert.Equal("[Backup]\r\nLinc=\\mail_inc_1.ofl\b\\Metadata_inc_1.dat#\\mail_inc_2.ofl\b\\Metadata_inc_2.dat\r\n", File.ReadAllText(folder + "backup.ini"));
+        }
+
+        [Fact]
+        public void Batch_fallbacks_export_mail_sticky_notes_and_task_requests_with_their_own_exporters()
+        {
+            using (Exchange exchange = new Exchange())
+            {
+                ExchangeService service = new ExchangeService { Url = new Uri(exchange.url + "EWS/Exchange.asmx"), ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "user@contoso.com") };
+                Folder inbox = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Inbox");
+                Folder notes = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Notes");
+                office365lib.office365bkp.Guid_hash = new Hashtable();
+                office365lib.office365bkp.inc_status = "INC_BACKUP";
+                office365lib.office365bkp.destination_temp = windows(exchange.folder + "fallback.ofl");
+                string error = "";
+                office365lib.office365bkp.Exportonbatchfailure(ref service, ref inbox, 0, "", "Inbox", ref error);
+                office365lib.office365bkp.Exportonbatchfailure(ref service, ref notes, 0, "", "Notes", ref error);
+                office365lib.office365bkp.Exportonsingleitem(ref service, ref inbox, 0, "", "Single", ref error);
+                using (ZipFile zip = ZipFile.Read(exchange.folder + "fallback.ofl"))
+                {
+                    Assert.Contains(zip.EntryFileNames, name => name.StartsWith("Inbox/Quarterly figures-") && name.EndsWith(".eml"));
+                    Assert.Contains(zip.EntryFileNames, name => name.StartsWith("Notes/Call the printer shop-") && name.EndsWith(".note"));
+                    Assert.Contains(zip.EntryFileNames, name => name.StartsWith("Single/Please file the figures-") && name.EndsWith(".taskrequest"));
+                }
+            }
+        }
+
+        [Fact]
+        public void Createfolder_makes_each_part_of_a_path_that_begins_with_a_slash_under_the_one_before()
+        {
+            using (Exchange exchange = new Exchange())
+            {
+                ExchangeService service = new ExchangeService { Url = new Uri(exchange.url + "EWS/Exchange.asmx"), ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "user@contoso.com") };
+                Folder made = office365lib.office365bkp.createfolder("/Archive/2026", "IPF.Note", ref service);
+                Folder archive = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Archive");
+                Assert.Equal("2026", archive.FindFolders(new FolderView(10)).Single().DisplayName);
+                Assert.Equal("2026", made.DisplayName);
+            }
+        }
+
+        [Fact]
+        public void Writemailbytearray_original_keeps_writing_into_the_split_of_a_full_archive()
+        {
+            string folder = newfolder();
+            using (FileStream full = File.Create(folder + "mail.ofl"))
+            {
+                full.SetLength(524288000);
+            }
+            office365lib.office365bkp.Guid_hash = new Hashtable();
+            office365lib.office365bkp.writemailbytearray_original(Encoding.UTF8.GetBytes("Subject: a"), "a", ".eml", windows(folder + "mail.ofl"), "Inbox");
+            office365lib.office365bkp.writemailbytearray_original(Encoding.UTF8.GetBytes("Subject: b"), "b", ".eml", windows(folder + "mail.ofl"), "Inbox");
+            string split = Directory.GetFiles(folder, "mail_*.ofl").Single();
+            using (ZipFile zip = ZipFile.Read(split))
+            {
+                Assert.Equal(2, zip.Entries.Count);
+            }
         }
 
         [Fact]
