@@ -97,6 +97,7 @@ namespace office365bkp.Tests
             {
                 Assert.Equal(2, zip.Entries.Count);
             }
+            Directory.Delete(folder, true);
         }
 
         [Fact]
