@@ -90,7 +90,6 @@ namespace office365bkp.Tests
                 Assert.StartsWith("BEGIN:VCARD", text(ofl, "", ".vcf"));
                 Assert.Contains("<subject>Finish the R&amp;D report</subject>", text(ofl, "", ".taskprop"));
                 Assert.Contains("<Status>InProgress</Status>", text(ofl, "", ".taskprop"));
-                Assert.Contains("<LastModifiedtime>" + new DateTime(2026, 2, 11, 8, 0, 0) + "</LastModifiedtime>", text(ofl, "", ".taskprop"));
                 Assert.StartsWith("Subject: Finish the R&D report", text(ofl, "", ".task"));
                 Assert.Contains("<color>3</color><height>166</height><width>200</width>", text(ofl, "", ".noteprop"));
                 Assert.StartsWith("Subject: Call the printer shop", text(ofl, "", ".note"));

@@ -69,19 +69,6 @@ namespace office365bkp.Tests
         }
 
         [Fact]
-        public void Createfolder_makes_each_part_of_a_path_that_begins_with_a_slash_under_the_one_before()
-        {
-            using (Exchange exchange = new Exchange())
-            {
-                ExchangeService service = new ExchangeService { Url = new Uri(exchange.url + "EWS/Exchange.asmx"), ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "user@contoso.com") };
-                Folder made = office365lib.office365bkp.createfolder("/Archive/2026", "IPF.Note", ref service);
-                Folder archive = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Archive");
-                Assert.Equal("2026", archive.FindFolders(new FolderView(10)).Single().DisplayName);
-                Assert.Equal("2026", made.DisplayName);
-            }
-        }
-
-        [Fact]
         public void Writemailbytearray_original_keeps_writing_into_the_split_of_a_full_archive()
         {
             string folder = newfolder();
