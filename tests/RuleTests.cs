@@ -50,8 +50,9 @@ namespace office365bkp.Tests
             using (Exchange exchange = new Exchange())
             {
                 ExchangeService service = new ExchangeService { Url = new Uri(exchange.url + "EWS/Exchange.asmx"), ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "user@contoso.com") };
-                Folder inbox = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Inbox");
-                Folder notes = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10)).Single(folder => folder.DisplayName == "Notes");
+                FindFoldersResults top = service.FindFolders(WellKnownFolderName.MsgFolderRoot, new FolderView(10));
+                Folder inbox = top.Single(folder => folder.DisplayName == "Inbox");
+                Folder notes = top.Single(folder => folder.DisplayName == "Notes");
                 office365lib.office365bkp.Guid_hash = new Hashtable();
                 office365lib.office365bkp.inc_status = "INC_BACKUP";
                 office365lib.office365bkp.destination_temp = windows(exchange.folder + "fallback.ofl");
