@@ -58,8 +58,7 @@ namespace office365lib
                 dynamic jObject = JObject.Parse(httpClient.GetAsync(autoDiscoverData).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult());
                 if (jObject.Url != null)
                 {
-                    string protocol = "https://";                    
-                    EWSAuthScope = protocol + new Uri(jObject.Url.ToString()).Host + "/.default";
+                    EWSAuthScope = "https://" + new Uri(jObject.Url.ToString()).Host + "/.default";
                 }
 
                 return jObject.Url;

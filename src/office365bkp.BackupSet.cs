@@ -28,7 +28,6 @@ namespace office365lib
                 Write_trace("Entered recursiveExportMAIL for folder " + parentfolderdisplay);
 
 
-                string folderclass = folder.FolderClass;
                 ItemView viewX = new ItemView(100);
                 string ewsFolderPath = "";
                 string folderstate = null;
@@ -39,7 +38,7 @@ namespace office365lib
                 ewsFolderPath = parentfolderdisplay;
                 try
                 {
-                    ewsFolderPath = ewsFolderPath.Replace('/', (char)8);
+                    ewsFolderPath = ewsFolderPath.Replace('/', '\b');
                 }
                 catch (Exception webex)
                 {
@@ -114,8 +113,7 @@ namespace office365lib
                                     Write_trace("Read flag changes " + (change.Item == null ? "" : change.Item.Subject));
                                 }
                                 // get the item.		
-                                Item item = null;
-                                item = change.Item;
+                                Item item = change.Item;
 
 
                                 if (item == null) continue;
@@ -209,7 +207,7 @@ namespace office365lib
                 ewsFolderPath = parentfolderdisplay;
                 try
                 {
-                    ewsFolderPath = ewsFolderPath.Replace('/', (char)8);
+                    ewsFolderPath = ewsFolderPath.Replace('/', '\b');
                 }
                 catch (Exception webex)
                 {
@@ -325,7 +323,6 @@ namespace office365lib
                     {
                         if (items.OverallResult == ServiceResult.Success || items.OverallResult == ServiceResult.Warning)
                         {
-                            Collection<EmailMessage> mails = new Collection<EmailMessage>();
 
                             foreach (GetItemResponse getItemResponse in items)
                             {
@@ -372,13 +369,11 @@ namespace office365lib
                                             EmailMessage emailMessage = (EmailMessage)item;
                                             if (emailMessage.Subject == null)
                                             {
-                                                string emlsubject = "No Subject";
-                                                writemailbytearray(emailMessage.MimeContent.Content, emlsubject, ".eml", destination, parentfolder, "", item.Id.UniqueId);
+                                                writemailbytearray(emailMessage.MimeContent.Content, "No Subject", ".eml", destination, parentfolder, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                string emlsubject = emailMessage.Subject;
-                                                writemailbytearray(emailMessage.MimeContent.Content, emlsubject, ".eml", destination, parentfolder, "", item.Id.UniqueId);
+                                                writemailbytearray(emailMessage.MimeContent.Content, emailMessage.Subject, ".eml", destination, parentfolder, "", item.Id.UniqueId);
                                             }
                                         }
                                         catch (Exception unkknownex)
@@ -466,7 +461,6 @@ namespace office365lib
             try
             {
 
-                FolderId folderId = folder.Id;
                 string error = "";
                 write_todestination(destination_folder, folder.DisplayName, folder.FolderClass);
                 ExportMAILFolders(ref objservice, ref folder, destination_folder, ref error);
@@ -582,7 +576,7 @@ namespace office365lib
                     lincmeta = lincmeta.Substring(j);
 
                 }
-                string retValues = linczip + (char)8 + lincmeta;
+                string retValues = linczip + '\b' + lincmeta;
 
                 StringBuilder retVal = new StringBuilder(2550);
 
@@ -702,7 +696,7 @@ namespace office365lib
 
 
 
-                using (System.IO.FileStream serializationFile1 = new System.IO.FileStream(destination + "\\Metadata_inc_" + value.ToString() + ".dat", System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite))
+                using (System.IO.FileStream serializationFile1 = new System.IO.FileStream(destination + "\\Metadata_inc_" + value + ".dat", System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite))
                 {
                     using (System.IO.StreamWriter writer = new System.IO.StreamWriter(serializationFile1))
                     {
@@ -740,13 +734,13 @@ namespace office365lib
                         }
                         try
                         {
-                            Write_trace("Adding zipfile to linc " + destination + "\\Metadata_inc_" + value.ToString() + ".dat");
-                            zipped_file.AddItem(destination + "\\Metadata_inc_" + value.ToString() + ".dat", "");
-                            filelist.Add(destination + "\\Metadata_inc_" + value.ToString() + ".dat");
+                            Write_trace("Adding zipfile to linc " + destination + "\\Metadata_inc_" + value + ".dat");
+                            zipped_file.AddItem(destination + "\\Metadata_inc_" + value + ".dat", "");
+                            filelist.Add(destination + "\\Metadata_inc_" + value + ".dat");
                         }
                         catch (Exception ezip)
                         {
-                            zipped_file.UpdateItem(destination + "\\Metadata_inc_" + value.ToString() + ".dat", "");
+                            zipped_file.UpdateItem(destination + "\\Metadata_inc_" + value + ".dat", "");
                         }
                         try
                         {
@@ -773,7 +767,7 @@ namespace office365lib
 
 
 
-                write_inilinc(destination, destination_temp, destination + "\\Metadata_inc_" + value.ToString() + ".dat");
+                write_inilinc(destination, destination_temp, destination + "\\Metadata_inc_" + value + ".dat");
 
             }
             catch (Exception ex)
@@ -836,7 +830,6 @@ namespace office365lib
 
                 inbox.Load();
                 Write_trace("started Backup of Mails for Mailbox" + username);
-                FindFoldersResults subfolders = inbox.FindFolders(new FolderView(Int32.MaxValue));
 
                 
 
@@ -844,14 +837,12 @@ namespace office365lib
                 foreach (Folder temp in inbox.FindFolders(new FolderView(Int32.MaxValue)))
                 {
                     Folder fld = temp;
-                    FolderId fldId = temp.Id;
                     if (nErrorcount >= nCount)
                     {
                         break;
                     }
                     if (temp.DisplayName != "Journal")
                     {
-                        string foldrr = temp.DisplayName;
                         if (destination_temp.Length > 0)
                         {
                             destination = destination_temp;
@@ -909,7 +900,6 @@ namespace office365lib
                     }
                 }
             
-                int mmm = zipcount;
                 Write_trace("Completed Backup of Mails for Mailbox" + username);
             }
             catch (Exception ex)
@@ -936,7 +926,6 @@ namespace office365lib
                 try
                 {
                     folder.Save(parentFolderId);
-                    var id = folder.Id;
                     return folder;
                 }
                 catch (Exception fldex)
@@ -965,7 +954,6 @@ namespace office365lib
             try
             {
                 folder.Save(WellKnownFolderName.MsgFolderRoot);
-                var id = folder.Id;
                 return folder;
             }
             catch (Exception fldex)

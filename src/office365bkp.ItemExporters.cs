@@ -223,7 +223,6 @@ namespace office365lib
             {
                 Guid setguid = new Guid("0006200E-0000-0000-C000-000000000046");
                 props = new PropertySet(BasePropertySet.FirstClassProperties, new PropertyDefinitionBase[] { ItemSchema.MimeContent , ItemSchema.Id });
-                var xx = Guid.NewGuid();
 
                 ExtendedPropertyDefinition extendedPropertyNoteColor = new ExtendedPropertyDefinition(setguid, 35584, MapiPropertyType.Integer);
                 ExtendedPropertyDefinition NoteHeightdef = new ExtendedPropertyDefinition(setguid, 35587, MapiPropertyType.Integer);
@@ -315,7 +314,6 @@ namespace office365lib
                     writemailbytearray(itemmsg.MimeContent.Content, item.Subject, ".note", destination, displayname, colorheightwidth, item.Id.UniqueId);
                 }
 
-                var xxx = itemmsg.HasAttachments;
             }
             catch (Exception ex)
             {
@@ -446,15 +444,13 @@ namespace office365lib
                 string optionalattendees = "";
                 for (int u = 0; u < i; u++)
                 {
-                    string tmpOrganizerAttendee1 = itemcal.RequiredAttendees[u].Address;
-                    attendeereq = attendeereq + ";" + tmpOrganizerAttendee1;
+                    attendeereq = attendeereq + ";" + itemcal.RequiredAttendees[u].Address;
                 }
                 optionalattendees = "Required =" + attendeereq + Environment.NewLine;
                 i = itemcal.OptionalAttendees.Count;
                 for (int u = 0; u < i; u++)
                 {
-                    string tmpOrganizerAttendee1 = itemcal.OptionalAttendees[u].Address;
-                    attendeeopt = attendeeopt + ";" + tmpOrganizerAttendee1;
+                    attendeeopt = attendeeopt + ";" + itemcal.OptionalAttendees[u].Address;
                 }
                 optionalattendees = optionalattendees + "Optional =" + attendeeopt + Environment.NewLine;
 

@@ -436,7 +436,7 @@ namespace office365lib
         {try{
                 string tempchar = item.ItemClass;
                 string mailcontenttype  = "";
-            switch (tempchar.ToLower().ToString())
+            switch (tempchar.ToLower())
             {
                     case "ipm.abchperson":
                         mailcontenttype = ".eml.abchperson";
@@ -511,7 +511,6 @@ namespace office365lib
         {try
             {
 
-                var temp = folder.FolderClass;
                 Console.WriteLine("\nName: " + folder.DisplayName + "\n  Id: " + folder.Id);
                 string foldername = folder.DisplayName;
             var view = new ItemView(100);
@@ -550,7 +549,6 @@ namespace office365lib
                         {
                             if ((response.OverallResult == ServiceResult.Success) || ((response.OverallResult == ServiceResult.Warning)))
                         {
-                                var success = new Collection<EmailMessage>();
                                 foreach (GetItemResponse r in response)
                             {
                                 try
@@ -594,22 +592,22 @@ namespace office365lib
                                             EmailMessage message = (EmailMessage)item;
                                             if (message.Subject == null)
                                             {
-                                                writemailbytearray(message.MimeContent.Content, "No Subject" + contype.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, "No Subject" + contype.ToLower(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(message.MimeContent.Content, message.Subject + contype.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, message.Subject + contype.ToLower(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                         }
                                         catch (Exception e)
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject " + contype.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject " + contype.ToLower(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, item.Subject + " " + contype.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, item.Subject + " " + contype.ToLower(), ".eml", destination_folder, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             error = e.Message;
                                             Write_trace("unknown item in ExportMail" + e.ToString());
@@ -642,7 +640,6 @@ namespace office365lib
             {
                     try
                     {
-                        string tdest = destination_folder;
                         string destFolderClass = "";
                         try {
                             destFolderClass = subfolder.FolderClass.ToString();
@@ -658,7 +655,7 @@ namespace office365lib
                         string foldrname1 = folder.DisplayName + "/" + subfolder.DisplayName;
                         Write_trace("Entered backup mails for folder" + foldrname1);
                         write_todestination(destination_folder, foldrname1, destFolderClass);
-                        recursiveExportMAIL(ref service, subfolder, tdest, foldrname1, ref error);
+                        recursiveExportMAIL(ref service, subfolder, destination_folder, foldrname1, ref error);
                     }
                     catch (Exception e) { Write_trace("error in subfolders ExportMail " + e.ToString()); }
                 }

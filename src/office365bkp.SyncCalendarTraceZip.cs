@@ -26,8 +26,6 @@ namespace office365lib
             try
             {
 
-                string f = folder.FolderClass;
-                string sf = folder.DisplayName;
 
                 long offset = 0;
                 itemnumber = 0;
@@ -39,7 +37,6 @@ namespace office365lib
                 int folderstat = destination_folder.LastIndexOf('\\');
                 if (folderstat > 0)
                 {
-                    string folderpath = destination_folder.Substring(0, folderstat);
 
                     string logFolder = folder.DisplayName;
                     try
@@ -285,11 +282,7 @@ namespace office365lib
                     break;
             }
 
-            // Get the series first occurrence.
-            var firstOccurrenceStart = seriesAppointment.FirstOccurrence.Start;
 
-            // Get the series last occurrence.
-            var lastOccurrenceStart = seriesAppointment.LastOccurrence.Start;
 
 
 
@@ -392,7 +385,7 @@ namespace office365lib
                                     try
                                     {
                                         Write_trace("unknown item class " + itype.ToLower());
-                                        EmailMessage mail = (Microsoft.Exchange.WebServices.Data.EmailMessage)(item);
+                                        EmailMessage mail = (EmailMessage)item;
                                         if (mail.Subject == null)
                                         {
                                             writemailbytearray(mail.MimeContent.Content, "No Subject", ".eml", destination, f.DisplayName, "", item.Id.UniqueId);
@@ -453,7 +446,7 @@ namespace office365lib
                     }
                     if (newfolderclass.Length <= 1)
                         newfolderclass = "IPF.Note";
-                    write_todestination(destination, nextsubfolder, newfolderclass.ToString());
+                    write_todestination(destination, nextsubfolder, newfolderclass);
 
                     Write_trace("Entered backup mails for folder" + nextsubfolder);
                     RecursiveMIMEAppointment(ref service, newfolder, destination, nextsubfolder, ref error);
@@ -566,8 +559,7 @@ namespace office365lib
                     long highsize = new FileInfo(destination).Length;
                     if (highsize >= 524288000)
                     {
-                        int i = 0;
-                        i = destination.LastIndexOf('.');
+                        int i = destination.LastIndexOf('.');
                         if (i > 0)
                         {
                             string first = destination.Substring(0, i);
@@ -592,24 +584,24 @@ namespace office365lib
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + ".taskprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + ".taskprop", AttendeeeString);
                                 }
                                 catch (System.Exception e)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.taskprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-taskprop.attendee");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item.taskprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-taskprop.attendee");
                                 }
                             }
                             else
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + ".attendee", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + ".attendee", AttendeeeString);
                                 }
                                 catch (System.Exception e)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.attendee", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.attendee");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item.attendee", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-Extra Item.attendee");
                                 }
                             }
                         }
@@ -622,12 +614,12 @@ namespace office365lib
 
                     try
                     {
-                        zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat, content);
+                        zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + mailformat, content);
                         if (itemid.Length > 10)
                         {
                             try
                             {
-                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat, itemid);
+                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + infold + mailformat, itemid);
                             }
                             catch (Exception e) { }
                         }
@@ -636,8 +628,8 @@ namespace office365lib
                     {
                         try
                         {
-                            zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item" + mailformat, content);
-                            Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item" + mailformat);
+                            zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item" + mailformat, content);
+                            Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-Extra Item" + mailformat);
                         }
                         catch (System.Exception e1)
                         {
@@ -650,7 +642,7 @@ namespace office365lib
             }
             catch (System.Exception e)
             {
-                Write_trace("Error in updating Zip" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat);
+                Write_trace("Error in updating Zip" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + mailformat);
             }
         }
         public static void writeiniofl(string destination, string countfile)
@@ -710,7 +702,6 @@ namespace office365lib
                             }
                             catch (System.Exception e) { }
                         }
-                        i = 0;
                         i = destination_temp.LastIndexOf('.');
                         if (i > 0)
                         {
@@ -721,7 +712,6 @@ namespace office365lib
                             }
                             else
                             {
-                                i = 0;
                                 i = destination_temp.LastIndexOf("_");
                                 if (i > 0)
                                 {
@@ -730,7 +720,6 @@ namespace office365lib
                                 }
                                 else
                                 {
-                                    i = 0;
                                     i = destination_temp.LastIndexOf(".");
                                     if (i > 0)
                                     {
@@ -754,36 +743,36 @@ namespace office365lib
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + ".taskprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + ".taskprop", AttendeeeString);
                                 }
                                 catch (System.Exception e)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.taskprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-taskprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item.taskprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-taskprop");
                                 }
                             }
                             else if (mailformat == ".vcf")
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + ".vcfprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + ".vcfprop", AttendeeeString);
                                 }
                                 catch (System.Exception e)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.vcfprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-vcfprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item.vcfprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-vcfprop");
                                 }
                             }
                             else
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + ".attendee", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + ".attendee", AttendeeeString);
                                 }
                                 catch (System.Exception e)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.attendee", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item.attendee");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item.attendee", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-Extra Item.attendee");
                                 }
                             }
                         }
@@ -796,12 +785,12 @@ namespace office365lib
 
                     try
                     {
-                        zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat, content);
+                        zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + mailformat, content);
                         if (itemid.Length > 10)
                         {
                             try
                             {
-                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat, itemid);
+                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + infold + mailformat, itemid);
                             }
                             catch (Exception e) { }
                         }
@@ -810,8 +799,8 @@ namespace office365lib
                     {
                         try
                         {
-                            zip.AddEntry(folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item" + mailformat, content);
-                            Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + "-Extra Item" + mailformat);
+                            zip.AddEntry(folderpath + "/" + subjectname + "-" + infold + "-Extra Item" + mailformat, content);
+                            Write_trace("Error in updating Zip with extra item" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + "-Extra Item" + mailformat);
                         }
                         catch (System.Exception e1)
                         {
@@ -826,7 +815,7 @@ namespace office365lib
             }
             catch (System.Exception e)
             {
-                Write_trace("Error in updating Zip" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold.ToString() + mailformat);
+                Write_trace("Error in updating Zip" + e.ToString() + " Path" + folderpath + "/" + subjectname + "-" + infold + mailformat);
             }
         }
 

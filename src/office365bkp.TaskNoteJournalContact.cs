@@ -133,11 +133,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower().ToString()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 
@@ -310,11 +310,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower().ToString()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 
@@ -489,11 +489,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower().ToString()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 

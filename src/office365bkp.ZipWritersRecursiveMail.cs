@@ -109,7 +109,6 @@ namespace office365lib
                         {
                             try
                             {
-                                string Firstpart = destination_temp.Substring(0, index);
                                 string SecondPart = destination_temp.Substring(index);
                                 sTotalfilepath = sTotalfilepath + "#" + SecondPart;
                             }
@@ -117,8 +116,7 @@ namespace office365lib
                             { }
 
                         }
-                        int indexext = 0;
-                        indexext = destination_temp.LastIndexOf('.');
+                        int indexext = destination_temp.LastIndexOf('.');
                         if (indexext > 0)
                         {
                             if (countzip == 1)
@@ -128,7 +126,6 @@ namespace office365lib
                             }
                             else
                             {
-                                indexext = 0;
                                 indexext = destination_temp.LastIndexOf("_");
                                 if (indexext > 0)
                                 {
@@ -137,7 +134,6 @@ namespace office365lib
                                 }
                                 else
                                 {
-                                    indexext = 0;
                                     indexext = destination_temp.LastIndexOf(".");
                                     if (indexext > 0)
                                     {
@@ -163,24 +159,24 @@ namespace office365lib
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + ".taskprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + ".taskprop", AttendeeeString);
                                 }
                                 catch (Exception ex1)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + ".taskprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-taskprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + ".taskprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + "-taskprop");
                                 }
                             }
                             else if (mailformat == ".vcf")
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + ".vcfprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + ".vcfprop", AttendeeeString);
                                 }
                                 catch (Exception ex1)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + ".vcfprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-vcfprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + ".vcfprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + "-vcfprop");
 
                                 }
                             }
@@ -188,12 +184,12 @@ namespace office365lib
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + ".noteprop", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + ".noteprop", AttendeeeString);
                                 }
                                 catch (Exception ex1)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + ".noteprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-noteprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + ".noteprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + "-noteprop");
 
                                 }
                             }
@@ -202,12 +198,12 @@ namespace office365lib
                             {
                                 try
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + ".attendee", AttendeeeString);
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + ".attendee", AttendeeeString);
                                 }
                                 catch (Exception ex1)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + ".attendee", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + ".attendee");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + ".attendee", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + ".attendee");
                                 }
                             }
                         }
@@ -216,12 +212,12 @@ namespace office365lib
                     }
                     try
                     {
-                        zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + mailformat, content);
+                        zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + mailformat, content);
                         if (itemid.Length > 10)
                         {
                             try
                             {
-                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + counter.ToString() + mailformat, itemid);
+                                Guid_hash.Add(folderpath + "/" + subjectname + "-" + counter + mailformat, itemid);
                             }
                             catch (Exception ex23)
                             { }
@@ -231,8 +227,8 @@ namespace office365lib
                     {
                         try
                         {
-                            zip.AddEntry(folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + mailformat, content);
-                            Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + "-Extra Item" + mailformat);
+                            zip.AddEntry(folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + mailformat, content);
+                            Write_trace("Error in updating Zip with extra item" + ex1.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + "-Extra Item" + mailformat);
                         }
                         catch (Exception xx)
                         { throw; }
@@ -255,7 +251,7 @@ namespace office365lib
                     }
                     nErrorcount = 5001;
                 }
-                Write_trace("Error in updating Zip" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter.ToString() + mailformat);
+                Write_trace("Error in updating Zip" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + mailformat);
             }
         }
         public static void write_todestination(string destination, string filepath, string content)
@@ -348,7 +344,6 @@ namespace office365lib
                 else if (bctResponse.OverallResult == ServiceResult.Success ||
                                 bctResponse.OverallResult == ServiceResult.Warning)
                 {
-                    Collection<EmailMessage> emails = new Collection<EmailMessage>();
                     foreach (GetItemResponse response in bctResponse)
                     {
                         try
@@ -394,11 +389,11 @@ namespace office365lib
                                     EmailMessage email = (EmailMessage)item;
                                     if (email.Subject == null)
                                     {
-                                        writemailbytearray(email.MimeContent.Content, "No subject" + strItemClass.ToLower().ToString(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
+                                        writemailbytearray(email.MimeContent.Content, "No subject" + strItemClass.ToLower(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
                                     }
                                     else
                                     {
-                                        writemailbytearray(email.MimeContent.Content, email.Subject + " " + strItemClass.ToLower().ToString(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
+                                        writemailbytearray(email.MimeContent.Content, email.Subject + " " + strItemClass.ToLower(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
                                     }
 
                                 }
@@ -406,11 +401,11 @@ namespace office365lib
                                 {
                                     if (item.Subject == null)
                                     {
-                                        writemailbytearray(item.MimeContent.Content, "No subject" + strItemClass.ToLower().ToString(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
+                                        writemailbytearray(item.MimeContent.Content, "No subject" + strItemClass.ToLower(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
                                     }
                                     else
                                     {
-                                        writemailbytearray(item.MimeContent.Content, item.Subject + " " + strItemClass.ToLower().ToString(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
+                                        writemailbytearray(item.MimeContent.Content, item.Subject + " " + strItemClass.ToLower(), ".eml", destination, parentfolderdisplay, "", item.Id.UniqueId);
                                     }
                                     error = e.Message;
                                     Write_trace("unknown item in recursiveMIMEAppointment");
@@ -445,11 +440,11 @@ namespace office365lib
                     {
                         subfolderdisplay = subfolderdisplay + "/";
                     }
-                    subfolderdisplay = subfolderdisplay + subfol.DisplayName; ;
+                    subfolderdisplay = subfolderdisplay + subfol.DisplayName;
                     string FolderClass = "";
                     try
                     {
-                        FolderClass = subfol.FolderClass.ToString(); ;
+                        FolderClass = subfol.FolderClass.ToString();
                     }
                     catch (Exception ex)
                     {
@@ -474,7 +469,6 @@ namespace office365lib
             try
             {
                 Write_trace("Entered recursiveExportMAIL for folder " + parentfolderdisplay);
-                string FolderClass = folder.FolderClass; ;
                 ItemView view = new ItemView(100);
                 FindItemsResults<Item> itemResults = null;
                 int i = 0;
@@ -512,7 +506,6 @@ namespace office365lib
                         else if (bctResponse.OverallResult == ServiceResult.Success ||
                                         bctResponse.OverallResult == ServiceResult.Warning)
                         {
-                            Collection<EmailMessage> emails = new Collection<EmailMessage>();
                             foreach (GetItemResponse response in bctResponse)
                             {
                                 try

@@ -23,7 +23,7 @@ namespace office365bkp
             try
             {
                 StringBuilder temp = new StringBuilder(255 * 10);
-                int i = GetPrivateProfileString("Backup", "Linc", "", temp, 255 * 10, inifile+"\\backup.ini");
+                GetPrivateProfileString("Backup", "Linc", "", temp, 255 * 10, inifile+"\\backup.ini");
                 string dd = temp.ToString();
                 if (dd.Length > 0)
                 {
@@ -63,7 +63,6 @@ namespace office365bkp
                         string content = fslinc.ReadToEnd();
                         fslinc.Close();
                         
-                        System.IO.File.Exists(infile);
 
                         if (content.Length > 0)
                         {
