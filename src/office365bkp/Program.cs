@@ -57,11 +57,11 @@ namespace office365bkp
                 string operation = args[1];
                 if (File.Exists(infile))
                 {
-                    StreamReader fslinc = new StreamReader(infile);
-                    if (fslinc != null)
+                    StreamReader reader = new StreamReader(infile);
+                    if (reader != null)
                     {
-                        string content = fslinc.ReadToEnd();
-                        fslinc.Close();
+                        string content = reader.ReadToEnd();
+                        reader.Close();
                         
 
                         if (content.Length > 0)
@@ -74,19 +74,19 @@ namespace office365bkp
                                     string username = contentarr[0];
                                     string password = contentarr[1];
                                     string backupfile = contentarr[2];
-                                    string sparemailtbk = contentarr[3];
+                                    string mailbox = contentarr[3];
 
                                     if (String.IsNullOrEmpty(backupfile) == false)
                                     {
                                         office365lib.office365bkp bkr = new office365lib.office365bkp();
-                                        bkr.DobackupEWS(username, password, backupfile, sparemailtbk);//office365lib library
+                                        bkr.DobackupEWS(username, password, backupfile, mailbox);//office365lib library
                                     }
                                 }
                                 else if (operation == "restore")
                                 {
                                     string username = contentarr[0];
                                     string password = contentarr[1];
-                                    string nothing = contentarr[2];
+                                    string mailbox = contentarr[2];
                                     string restoreedbfile = contentarr[3];
                                     if (String.IsNullOrEmpty(password) == false)
                                     {
@@ -142,7 +142,7 @@ namespace office365bkp
                                                         }
                                                     }
                                                 }
-                                                bkr.Dorestore(username, password, nothing,onlyfileofl,onlyfiledat);//office365lib library
+                                                bkr.Dorestore(username, password, mailbox,onlyfileofl,onlyfiledat);//office365lib library
                                                 try
                                                 {
                                                     if (File.Exists(onlyfileofl))
@@ -168,7 +168,7 @@ namespace office365bkp
                                         }
                                         else
                                         {
-                                            bkr.Dorestore(username, password, nothing, restoreedbfile,"");//office365lib library
+                                            bkr.Dorestore(username, password, mailbox, restoreedbfile,"");//office365lib library
                                         }
                                     }
                                 }
