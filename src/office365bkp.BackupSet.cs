@@ -287,7 +287,7 @@ namespace office365lib
                 FindItemsResults<Item> findResults = null;
                 int offset = 0;
 
-                singatewrite("\r\n Entered recursiveExportMIMEContact" + parentfolder);
+                Write_trace("\r\n Entered recursiveExportMIMEContact" + parentfolder);
                 do
                 {
                     if (nErrorcount >= nCount)
@@ -781,7 +781,7 @@ namespace office365lib
 
         }
 
-        public static void backupmailbox(ref ExchangeService service, ref FolderId gpInbox, ref Mailbox gpmailbox, string username, string destination)
+        public static void backupmailbox(ref ExchangeService service, ref FolderId rootid, ref Mailbox mailbox, string smtpaddress, string destination)
         {
             try
             {
@@ -823,18 +823,18 @@ namespace office365lib
                     inc_status = "INC_BACKUP";
                 }
                 Write_trace("destination_temp after checkforstatus" + destination_temp);
-                gpmailbox = new Mailbox(username);
-                gpInbox = new FolderId(WellKnownFolderName.MsgFolderRoot, gpmailbox);
-                Folder inbox = Folder.Bind(service, gpInbox);
-                Console.WriteLine("The " + inbox.DisplayName + " has " + inbox.ChildFolderCount + " child folders.");
+                mailbox = new Mailbox(smtpaddress);
+                rootid = new FolderId(WellKnownFolderName.MsgFolderRoot, mailbox);
+                Folder root = Folder.Bind(service, rootid);
+                Console.WriteLine("The " + root.DisplayName + " has " + root.ChildFolderCount + " child folders.");
 
-                inbox.Load();
-                Write_trace("started Backup of Mails for Mailbox" + username);
+                root.Load();
+                Write_trace("started Backup of Mails for Mailbox" + smtpaddress);
 
                 
 
 
-                foreach (Folder temp in inbox.FindFolders(new FolderView(Int32.MaxValue)))
+                foreach (Folder temp in root.FindFolders(new FolderView(Int32.MaxValue)))
                 {
                     Folder fld = temp;
                     if (nErrorcount >= nCount)
@@ -871,10 +871,10 @@ namespace office365lib
                             }
                             else
                             {
-                                int temp = Convert.ToInt32(value);
+                                int count = Convert.ToInt32(value);
                                 inc_linc(destination1, destination);
-                                temp = temp + 1;
-                                WritePrivateProfileString("Backup", "Count", temp.ToString(), destination1 + "\\backup.ini");
+                                count = count + 1;
+                                WritePrivateProfileString("Backup", "Count", count.ToString(), destination1 + "\\backup.ini");
                             }
                           
                             if (inc_status != "INC_BACKUP")
@@ -900,7 +900,7 @@ namespace office365lib
                     }
                 }
             
-                Write_trace("Completed Backup of Mails for Mailbox" + username);
+                Write_trace("Completed Backup of Mails for Mailbox" + smtpaddress);
             }
             catch (Exception ex)
             {

@@ -15,7 +15,7 @@ namespace office365lib
             {
                 string extendedproperties = "";
 
-                Microsoft.Exchange.WebServices.Data.Contact itemcal = Microsoft.Exchange.WebServices.Data.Contact.Bind(service, item.Id, props);
+                Microsoft.Exchange.WebServices.Data.Contact contact = Microsoft.Exchange.WebServices.Data.Contact.Bind(service, item.Id, props);
 
                 try
                 {
@@ -34,13 +34,13 @@ namespace office365lib
                     exchangedefinitions.Add(schooldef);
                     exchangedefinitions.Add(locationdef);
 
-                    Microsoft.Exchange.WebServices.Data.Contact newitemcal = Microsoft.Exchange.WebServices.Data.Contact.Bind(service, item.Id, exchangedefinitions);
+                    Microsoft.Exchange.WebServices.Data.Contact extendedcontact = Microsoft.Exchange.WebServices.Data.Contact.Bind(service, item.Id, exchangedefinitions);
 
                     extendedproperties = "<root><yomigivenname>";
 
                     try
                     {
-                        yomigivenname = newitemcal.CompleteName.YomiGivenName;
+                        yomigivenname = extendedcontact.CompleteName.YomiGivenName;
                         extendedproperties += System.Security.SecurityElement.Escape(yomigivenname) + "</yomigivenname>";
                     }
                     catch (Exception)
@@ -51,7 +51,7 @@ namespace office365lib
                     try
                     {
                         extendedproperties += "<yomisurname>";
-                        yomisurname = newitemcal.CompleteName.YomiSurname;
+                        yomisurname = extendedcontact.CompleteName.YomiSurname;
                         extendedproperties += System.Security.SecurityElement.Escape(yomisurname) + "</yomisurname>";
                     }
                     catch (Exception)
@@ -61,7 +61,7 @@ namespace office365lib
                     object hobbyvalue = null;
                     extendedproperties += "<hobby>";
 
-                    if (newitemcal.TryGetProperty(hobbydef, out hobbyvalue))
+                    if (extendedcontact.TryGetProperty(hobbydef, out hobbyvalue))
                     {
                         hobby = hobbyvalue.ToString();
                         extendedproperties += System.Security.SecurityElement.Escape(hobby) + "</hobby>";
@@ -73,7 +73,7 @@ namespace office365lib
                     
                     object schoolvalue = null;
                     extendedproperties += "<school>";
-                    if (newitemcal.TryGetProperty(schooldef, out schoolvalue))
+                    if (extendedcontact.TryGetProperty(schooldef, out schoolvalue))
                     {
                         school = schoolvalue.ToString();
                         extendedproperties += System.Security.SecurityElement.Escape(school) + "</school>";
@@ -84,7 +84,7 @@ namespace office365lib
                     }
                     object locationvalue = null;
                     extendedproperties += "<location>";
-                    if (newitemcal.TryGetProperty(locationdef, out locationvalue))
+                    if (extendedcontact.TryGetProperty(locationdef, out locationvalue))
                     {
                         location = locationvalue.ToString();
                         extendedproperties += System.Security.SecurityElement.Escape(location) + "</location>";
@@ -98,11 +98,11 @@ namespace office365lib
 
                     if (item.Subject == null)
                     {
-                        writemailbytearray(itemcal.MimeContent.Content, "No subject", ".vcf", destination, displayname, extendedproperties, item.Id.UniqueId);
+                        writemailbytearray(contact.MimeContent.Content, "No subject", ".vcf", destination, displayname, extendedproperties, item.Id.UniqueId);
                     }
                     else
                     {
-                        writemailbytearray(itemcal.MimeContent.Content, item.Subject, ".vcf", destination, displayname, extendedproperties, item.Id.UniqueId);
+                        writemailbytearray(contact.MimeContent.Content, item.Subject, ".vcf", destination, displayname, extendedproperties, item.Id.UniqueId);
                     }
 
                 }
@@ -392,10 +392,10 @@ namespace office365lib
                     {
                         FileAttachment fileAttachment = attachment as FileAttachment;
                         fileAttachment.Load();
-                        string ss = "";
+                        string timestamp = "";
                         try
                         {
-                            ss = DateTime.Now.Subtract(DateTime.MinValue).TotalMilliseconds.ToString();
+                            timestamp = DateTime.Now.Subtract(DateTime.MinValue).TotalMilliseconds.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -408,7 +408,7 @@ namespace office365lib
                             {
                                 folderpath = folderpath + "/";
                             }
-                            string entryname = "Cal-" + ss + "-" + attachmentleafname(fileAttachment.Name);
+                            string entryname = "Cal-" + timestamp + "-" + attachmentleafname(fileAttachment.Name);
                             if (addcalendarattachment(folderpath, entryname, fileContent)) //added for adding calendar in the zip file
                             {
                                 attachments = attachments + ";" + folderpath + entryname;
@@ -441,18 +441,18 @@ namespace office365lib
                 int i = itemcal.RequiredAttendees.Count;
                 string attendeereq = "";
                 string attendeeopt = "";
-                string optionalattendees = "";
+                string attendees = "";
                 for (int u = 0; u < i; u++)
                 {
                     attendeereq = attendeereq + ";" + itemcal.RequiredAttendees[u].Address;
                 }
-                optionalattendees = "Required =" + attendeereq + Environment.NewLine;
+                attendees = "Required =" + attendeereq + Environment.NewLine;
                 i = itemcal.OptionalAttendees.Count;
                 for (int u = 0; u < i; u++)
                 {
                     attendeeopt = attendeeopt + ";" + itemcal.OptionalAttendees[u].Address;
                 }
-                optionalattendees = optionalattendees + "Optional =" + attendeeopt + Environment.NewLine;
+                attendees = attendees + "Optional =" + attendeeopt + Environment.NewLine;
 
                 props = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.MimeContent, ItemSchema.Id, ItemSchema.HasAttachments });
 
@@ -464,7 +464,7 @@ namespace office365lib
                         String attachments = GetAttachmentsFromEmail(service,item.Id,displayname);
                         if (attachments.Length > 1)
                         {
-                            optionalattendees = optionalattendees + "Attachment =" + attachments+Environment.NewLine;
+                            attendees = attendees + "Attachment =" + attachments+Environment.NewLine;
                         }
                     }
                 }
@@ -479,11 +479,11 @@ namespace office365lib
 
                 if (item.Subject == null)
                 {
-                    writemailbytearray(itemcal.MimeContent.Content, "No Subject", ".ics", destination, displayname, optionalattendees, item.Id.UniqueId);
+                    writemailbytearray(itemcal.MimeContent.Content, "No Subject", ".ics", destination, displayname, attendees, item.Id.UniqueId);
                 }
                 else
                 {
-                    writemailbytearray(itemcal.MimeContent.Content, item.Subject, ".ics", destination, displayname, optionalattendees, item.Id.UniqueId);
+                    writemailbytearray(itemcal.MimeContent.Content, item.Subject, ".ics", destination, displayname, attendees, item.Id.UniqueId);
                 }
             }
             catch (Exception ex)

@@ -56,11 +56,6 @@ namespace office365lib
             Console.WriteLine("Items backed up: " + items.ToString());
         }
 
-        public static void singatewrite(string content)
-        {
-            Write_trace(content);
-        }
-
         public static void settimezone()
         {
             try
@@ -96,9 +91,9 @@ namespace office365lib
             {
                 Guid_hash = new Hashtable();
                 ExchangeService service = connectservice(username, password, mailbox);
-                FolderId gpInbox = null;
-                Mailbox gpmailbox = null;
-                backupmailbox(ref service, ref gpInbox, ref gpmailbox, mailbox, destination);
+                FolderId rootid = null;
+                Mailbox rootmailbox = null;
+                backupmailbox(ref service, ref rootid, ref rootmailbox, mailbox, destination);
             }
             catch (Exception ex)
             {

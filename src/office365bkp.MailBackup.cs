@@ -434,9 +434,9 @@ namespace office365lib
 
         public static void extramail(ref ExchangeService service, Item item, ref PropertySet props, string destination,string displayname, ref string error)
         {try{
-                string tempchar = item.ItemClass;
+                string itemclass = item.ItemClass;
                 string mailcontenttype  = "";
-            switch (tempchar.ToLower())
+            switch (itemclass.ToLower())
             {
                     case "ipm.abchperson":
                         mailcontenttype = ".eml.abchperson";
@@ -652,10 +652,10 @@ namespace office365lib
                         {
                             destFolderClass = "IPF.Note";
                         }
-                        string foldrname1 = folder.DisplayName + "/" + subfolder.DisplayName;
-                        Write_trace("Entered backup mails for folder" + foldrname1);
-                        write_todestination(destination_folder, foldrname1, destFolderClass);
-                        recursiveExportMAIL(ref service, subfolder, destination_folder, foldrname1, ref error);
+                        string subfolderpath = folder.DisplayName + "/" + subfolder.DisplayName;
+                        Write_trace("Entered backup mails for folder" + subfolderpath);
+                        write_todestination(destination_folder, subfolderpath, destFolderClass);
+                        recursiveExportMAIL(ref service, subfolder, destination_folder, subfolderpath, ref error);
                     }
                     catch (Exception e) { Write_trace("error in subfolders ExportMail " + e.ToString()); }
                 }

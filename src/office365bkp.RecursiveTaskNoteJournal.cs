@@ -9,7 +9,7 @@ namespace office365lib
 {
     public partial class office365bkp
     {
-        private static void recursiveExporttaskITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+        private static void recursiveExporttaskITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -25,7 +25,7 @@ namespace office365lib
                         break;
                     }
                         
-                    folderResults  =  task.FindItems(view);
+                    folderResults  =  folder.FindItems(view);
                     if (folderResults.TotalCount <= 0)
                         break;
                     
@@ -64,7 +64,7 @@ namespace office365lib
                     if (items == null)
                     {
                         Write_trace("Enetred batchfailure update");
-                        Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                        Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                     }
                     else
                     {
@@ -156,7 +156,7 @@ namespace office365lib
 
                         if (items.OverallResult == ServiceResult.Error)
                         {
-                            Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                            Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                         }
                     }
                     
@@ -165,7 +165,7 @@ namespace office365lib
                     Write_trace("offset movement " + j);
                 } while (folderResults.MoreAvailable);
                 foreach (Folder childFolder in
-                task.FindFolders(new FolderView(Int32.MaxValue)))
+                folder.FindFolders(new FolderView(Int32.MaxValue)))
                 {
                     try
                     {
@@ -201,7 +201,7 @@ namespace office365lib
             }
         }
   
-         private static void recursiveExportNoteITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+         private static void recursiveExportNoteITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -216,7 +216,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking recursiveExporttaskITEM");
                         break;
                     }
-                    results= task.FindItems(view);
+                    results= folder.FindItems(view);
                     if (results.TotalCount <= 0)
                         break;
                     
@@ -255,7 +255,7 @@ namespace office365lib
                     if (items == null)
                     {
                         Write_trace("Enetred batchfailure update");
-                        Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                        Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                     }
                     else
                     {
@@ -346,7 +346,7 @@ namespace office365lib
 
                         if (items.OverallResult == ServiceResult.Error)
                         {
-                            Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                            Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                         }
                     }
                     
@@ -355,7 +355,7 @@ namespace office365lib
                     Write_trace("offset movement " + j);
                 } while (results.MoreAvailable);
                 foreach (Folder childFolder in
-                task.FindFolders(new FolderView(Int32.MaxValue)))
+                folder.FindFolders(new FolderView(Int32.MaxValue)))
                 {
                     try
                     {
@@ -390,7 +390,7 @@ namespace office365lib
                 
             }
         }
-         private static void recursiveExportJournalITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+         private static void recursiveExportJournalITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -405,7 +405,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking recursiveExporttaskITEM");
                         break;
                     }
-                    results = task.FindItems(view);
+                    results = folder.FindItems(view);
                     if (results.TotalCount <= 0)
                         break;
                     
@@ -444,7 +444,7 @@ namespace office365lib
                     if (items == null)
                     {
                         Write_trace("Enetred batchfailure update");
-                        Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                        Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                     }
                     else
                     {
@@ -539,7 +539,7 @@ namespace office365lib
 
                         if (items.OverallResult == ServiceResult.Error)
                         {
-                            Exportonbatchfailure(ref service, ref task, j, destination, parentfoler, ref error);
+                            Exportonbatchfailure(ref service, ref folder, j, destination, parentfoler, ref error);
                         }
                     }
                     
@@ -548,7 +548,7 @@ namespace office365lib
                     Write_trace("offset movement " + j);
                 } while (results.MoreAvailable);
                 foreach (Folder childFolder in
-                task.FindFolders(new FolderView(Int32.MaxValue)))
+                folder.FindFolders(new FolderView(Int32.MaxValue)))
                 {
                     try
                     {

@@ -310,9 +310,9 @@ namespace office365lib
                     seriesAppointment.FirstOccurrence.Start.ToString());
 
         }
-        private static void ExportMIMEAppointment(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
+        private static void ExportMIMEAppointment(ref ExchangeService service, string destination, ref Folder folder, ref string error)
         {
-            Folder f = Folder.Bind(service, folderid.Id);
+            Folder boundFolder = Folder.Bind(service, folder.Id);
 
             int offset = 0;
             ItemView view = new ItemView(100);
@@ -326,7 +326,7 @@ namespace office365lib
                     break;
                 }
 
-                findResults = folderid.FindItems(view);
+                findResults = folder.FindItems(view);
 
                 if (findResults.TotalCount <= 0)
                 {
@@ -346,7 +346,7 @@ namespace office365lib
 
                 if (response == null)
                 {
-                    Exportonbatchfailure(ref service, ref folderid, offset, destination, f.DisplayName, ref error);
+                    Exportonbatchfailure(ref service, ref folder, offset, destination, boundFolder.DisplayName, ref error);
                 }
                 else
                 {
@@ -361,24 +361,24 @@ namespace office365lib
                                 string itype = item.ItemClass;
                                 if (itype.ToLower().Contains("ipm.stickynote"))
                                 {
-                                    Exportindividualnotes(ref service, item, ref psPropSet, destination, f.DisplayName, ref error);
+                                    Exportindividualnotes(ref service, item, ref psPropSet, destination, boundFolder.DisplayName, ref error);
                                 }
                                 else if (itype.ToLower().Contains("ipm.appointment"))
                                 {
-                                    Exportindividualappointment(ref service, item, ref psPropSet, destination, f.DisplayName, ref error);
+                                    Exportindividualappointment(ref service, item, ref psPropSet, destination, boundFolder.DisplayName, ref error);
                                 }
                                 else if (itype.ToLower().Contains("ipm.contact"))
                                 {
-                                    Exportindividualcontact(ref service, item, ref psPropSet, destination, f.DisplayName, ref error);
+                                    Exportindividualcontact(ref service, item, ref psPropSet, destination, boundFolder.DisplayName, ref error);
                                 }
                                 else if (itype.ToLower().Contains("ipm.task"))
                                 {
-                                    Exportindividualtask(ref service, item, ref psPropSet, destination, f.DisplayName, ref error);
+                                    Exportindividualtask(ref service, item, ref psPropSet, destination, boundFolder.DisplayName, ref error);
                                 }
                                 else if (itype.ToLower().Contains("ipm.schedule.meeting"))
                                 {
                                     Write_trace("Entered ipm.schedule.meeting in Appointment");
-                                    Exportindividualmeeting(ref service, item, ref psPropSet, destination, f.DisplayName, itype, ref error);
+                                    Exportindividualmeeting(ref service, item, ref psPropSet, destination, boundFolder.DisplayName, itype, ref error);
                                 }
                                 else
                                 {
@@ -388,22 +388,22 @@ namespace office365lib
                                         EmailMessage mail = (EmailMessage)item;
                                         if (mail.Subject == null)
                                         {
-                                            writemailbytearray(mail.MimeContent.Content, "No Subject", ".eml", destination, f.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(mail.MimeContent.Content, "No Subject", ".eml", destination, boundFolder.DisplayName, "", item.Id.UniqueId);
                                         }
                                         else
                                         {
-                                            writemailbytearray(mail.MimeContent.Content, mail.Subject, ".eml", destination, f.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(mail.MimeContent.Content, mail.Subject, ".eml", destination, boundFolder.DisplayName, "", item.Id.UniqueId);
                                         }
                                     }
                                     catch (System.Exception e)
                                     {
                                         if (item.Subject == null)
                                         {
-                                            writemailbytearray(item.MimeContent.Content, "No subject " + itype.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, "No subject " + itype.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                         }
                                         else
                                         {
-                                            writemailbytearray(item.MimeContent.Content, item.Subject + " " + itype.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, item.Subject + " " + itype.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                         }
                                         error = e.Message;
                                         Write_trace("unknown item in exportmimeappoint" + e.ToString());
@@ -420,7 +420,7 @@ namespace office365lib
                     }
                     if (response.OverallResult == ServiceResult.Error)
                     {
-                        Exportonbatchfailure(ref service, ref folderid, offset, destination, f.DisplayName, ref error);
+                        Exportonbatchfailure(ref service, ref folder, offset, destination, boundFolder.DisplayName, ref error);
                     }
                 }
 
@@ -429,12 +429,12 @@ namespace office365lib
                 Write_trace("offset movement " + offset.ToString());
             } while (findResults.MoreAvailable);
 
-            FindFoldersResults findFolderResults = f.FindFolders(new FolderView(Int32.MaxValue));
+            FindFoldersResults findFolderResults = boundFolder.FindFolders(new FolderView(Int32.MaxValue));
             foreach (Folder newfolder in findFolderResults.Folders)
             {
                 try
                 {
-                    string nextsubfolder = f.DisplayName + "/" + newfolder.DisplayName;
+                    string nextsubfolder = boundFolder.DisplayName + "/" + newfolder.DisplayName;
                     string newfolderclass = "";
                     try
                     {

@@ -15,11 +15,11 @@ namespace office365lib
 {
     public partial class office365bkp
     {
-        private static void ExporttaskITEM(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
+        private static void ExporttaskITEM(ref ExchangeService service, string destination, ref Folder folder, ref string error)
         {
             try
             {
-                Folder unencryptedFolder = Folder.Bind(service, folderid.Id);
+                Folder boundFolder = Folder.Bind(service, folder.Id);
                 ItemView iv = new ItemView(100);
                 FindItemsResults<Item> results = null;
                 int nextOffset = 0;
@@ -30,7 +30,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking ExporttaskITEM");
                         break;
                     }
-                    results = folderid.FindItems(iv);
+                    results = folder.FindItems(iv);
                     if (results.TotalCount <= 0)
                     {
                         break;
@@ -63,7 +63,7 @@ namespace office365lib
 
                     if (itemResponse == null)
                     {
-                        Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                        Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                     }
                     else
                     {
@@ -79,20 +79,20 @@ namespace office365lib
                                     string itemclass = item.ItemClass;
                                     if (itemclass.ToLower().Contains("ipm.stickynote"))
                                     {
-                                        Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualnotes(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if
                                         (itemclass.ToLower().Contains("ipm.appointment"))
                                     {
-                                        Exportindividualappointment(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualappointment(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.contact"))
                                     {
-                                        Exportindividualcontact(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualcontact(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.task"))
                                     {
-                                        Exportindividualtask(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualtask(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                     {
@@ -100,7 +100,7 @@ namespace office365lib
                                         try
                                         {
                                             Write_trace("Entered ipm.schedule.meeting in task");
-                                            Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
+                                            Exportindividualmeeting(ref service, item, ref props, destination, folder.DisplayName, itemclass, ref error);
                                         }
                                         catch (Exception ex)
                                         {
@@ -119,13 +119,13 @@ namespace office365lib
                                             EmailMessage em = (EmailMessage)item;
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
 
                                         }
@@ -133,11 +133,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 
@@ -158,7 +158,7 @@ namespace office365lib
 
 
 
-                            Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                            Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                         }
                     }
                     iv.Offset += results.Items.Count;
@@ -166,16 +166,16 @@ namespace office365lib
                     Write_trace("offset movement " + nextOffset.ToString());
                 } while (results.MoreAvailable);
 
-                IEnumerable<Folder> listFolders = unencryptedFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
-                foreach (Folder unencryptedSubFolder in listFolders)
+                IEnumerable<Folder> listFolders = boundFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
+                foreach (Folder subFolder in listFolders)
                 {
                     try
                     {
-                        string taskpath = unencryptedFolder.DisplayName + "/" + unencryptedSubFolder.DisplayName;
+                        string taskpath = boundFolder.DisplayName + "/" + subFolder.DisplayName;
                         string foldertype = "";
                         try
                         {
-                            foldertype = unencryptedSubFolder.FolderClass.ToString();
+                            foldertype = subFolder.FolderClass.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -187,7 +187,7 @@ namespace office365lib
                         }
                         write_todestination(destination, taskpath, foldertype);
                         Write_trace("Entered the backup mailbox folder " + taskpath);
-                        recursiveExporttaskITEM(ref service, unencryptedSubFolder, destination, taskpath, ref error);
+                        recursiveExporttaskITEM(ref service, subFolder, destination, taskpath, ref error);
                     }
                     catch (Exception ex)
                     {
@@ -201,13 +201,13 @@ namespace office365lib
             }
         }
 
-        private static void ExportNotesITEM(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
+        private static void ExportNotesITEM(ref ExchangeService service, string destination, ref Folder folder, ref string error)
         {
             try
             {
 
 
-                Folder unencryptedFolder = Folder.Bind(service, folderid.Id);
+                Folder boundFolder = Folder.Bind(service, folder.Id);
                 ItemView iv = new ItemView(100);
                 FindItemsResults<Item> results = null;
                 int nextOffset = 0;
@@ -218,7 +218,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking ExporttaskITEM");
                         break;
                     }
-                    results = folderid.FindItems(iv);
+                    results = folder.FindItems(iv);
                     if (results.TotalCount <= 0)
                     {
                         break;
@@ -239,7 +239,7 @@ namespace office365lib
 
                     if (itemResponse == null)
                     {
-                        Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                        Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                     }
                     else
                     {
@@ -256,20 +256,20 @@ namespace office365lib
 
                                     if (itemclass.ToLower().Contains("ipm.stickynote"))
                                     {
-                                        Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualnotes(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if
                                         (itemclass.ToLower().Contains("ipm.appointment"))
                                     {
-                                        Exportindividualappointment(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualappointment(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.contact"))
                                     {
-                                        Exportindividualcontact(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualcontact(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.task") || itemclass.ToLower().Contains("ipm.taskrequest"))
                                     {
-                                        Exportindividualtask(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualtask(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                     {
@@ -277,7 +277,7 @@ namespace office365lib
                                         try
                                         {
                                             Write_trace("Entered ipm.schedule.meeting in task");
-                                            Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
+                                            Exportindividualmeeting(ref service, item, ref props, destination, folder.DisplayName, itemclass, ref error);
                                         }
                                         catch (Exception ex)
                                         {
@@ -296,13 +296,13 @@ namespace office365lib
                                             EmailMessage em = (EmailMessage)item;
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
 
                                         }
@@ -310,11 +310,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 
@@ -335,7 +335,7 @@ namespace office365lib
 
 
 
-                            Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                            Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                         }
                     }
                     iv.Offset += results.Items.Count;
@@ -343,16 +343,16 @@ namespace office365lib
                     Write_trace("offset movement " + nextOffset.ToString());
                 } while (results.MoreAvailable);
 
-                IEnumerable<Folder> listFolders = unencryptedFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
-                foreach (Folder unencryptedSubFolder in listFolders)
+                IEnumerable<Folder> listFolders = boundFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
+                foreach (Folder subFolder in listFolders)
                 {
                     try
                     {
-                        string taskpath = unencryptedFolder.DisplayName + "/" + unencryptedSubFolder.DisplayName;
+                        string taskpath = boundFolder.DisplayName + "/" + subFolder.DisplayName;
                         string foldertype = "";
                         try
                         {
-                            foldertype = unencryptedSubFolder.FolderClass.ToString();
+                            foldertype = subFolder.FolderClass.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -364,7 +364,7 @@ namespace office365lib
                         }
                         write_todestination(destination, taskpath, foldertype);
                         Write_trace("Entered the backup mailbox folder " + taskpath);
-                        recursiveExportNoteITEM(ref service, unencryptedSubFolder, destination, taskpath, ref error);
+                        recursiveExportNoteITEM(ref service, subFolder, destination, taskpath, ref error);
                     }
                     catch (Exception ex)
                     {
@@ -378,11 +378,11 @@ namespace office365lib
             }
         }
 
-        private static void ExportJournalITEM(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
+        private static void ExportJournalITEM(ref ExchangeService service, string destination, ref Folder folder, ref string error)
         {
             try
             {
-                Folder unencryptedFolder = Folder.Bind(service, folderid.Id);
+                Folder boundFolder = Folder.Bind(service, folder.Id);
                 ItemView iv = new ItemView(100);
                 FindItemsResults<Item> results = null;
                 int nextOffset = 0;
@@ -393,7 +393,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking ExportjournalITEM");
                         break;
                     }
-                    results = folderid.FindItems(iv);
+                    results = folder.FindItems(iv);
                     if (results.TotalCount <= 0)
                     {
                         break;
@@ -414,7 +414,7 @@ namespace office365lib
 
                     if (itemResponse == null)
                     {
-                        Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                        Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                     }
                     else
                     {
@@ -431,24 +431,24 @@ namespace office365lib
 
                                     if (itemclass.ToLower().Contains("ipm.stickynote"))
                                     {
-                                        Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualnotes(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if
                                         (itemclass.ToLower().Contains("ipm.appointment"))
                                     {
-                                        Exportindividualappointment(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualappointment(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.contact"))
                                     {
-                                        Exportindividualcontact(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualcontact(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.task"))
                                     {
-                                        Exportindividualtask(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualtask(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.activity"))
                                     {
-                                        Exportindividualjournal(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                        Exportindividualjournal(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                     {
@@ -456,7 +456,7 @@ namespace office365lib
                                         try
                                         {
                                             Write_trace("Entered ipm.schedule.meeting in task");
-                                            Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
+                                            Exportindividualmeeting(ref service, item, ref props, destination, folder.DisplayName, itemclass, ref error);
                                         }
                                         catch (Exception ex)
                                         {
@@ -475,13 +475,13 @@ namespace office365lib
                                             EmailMessage em = (EmailMessage)item;
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
 
                                         }
@@ -489,11 +489,11 @@ namespace office365lib
                                         {
                                             if (item.Subject == null)
                                             {
-                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                                writemailbytearray(item.MimeContent.Content, (item.Subject + " " + itemclass.ToLower()), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
 
@@ -514,7 +514,7 @@ namespace office365lib
 
 
 
-                            Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, folderid.DisplayName, ref error);
+                            Exportonbatchfailure(ref service, ref folder, nextOffset, destination, folder.DisplayName, ref error);
                         }
                     }
                     iv.Offset += results.Items.Count;
@@ -522,16 +522,16 @@ namespace office365lib
                     Write_trace("offset movement " + nextOffset.ToString());
                 } while (results.MoreAvailable);
 
-                IEnumerable<Folder> listFolders = unencryptedFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
-                foreach (Folder unencryptedSubFolder in listFolders)
+                IEnumerable<Folder> listFolders = boundFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
+                foreach (Folder subFolder in listFolders)
                 {
                     try
                     {
-                        string taskpath = unencryptedFolder.DisplayName + "/" + unencryptedSubFolder.DisplayName;
+                        string taskpath = boundFolder.DisplayName + "/" + subFolder.DisplayName;
                         string foldertype = "";
                         try
                         {
-                            foldertype = unencryptedSubFolder.FolderClass.ToString();
+                            foldertype = subFolder.FolderClass.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -543,7 +543,7 @@ namespace office365lib
                         }
                         write_todestination(destination, taskpath, foldertype);
                         Write_trace("Entered the backup mailbox folder " + taskpath);
-                        recursiveExportNoteITEM(ref service, unencryptedSubFolder, destination, taskpath, ref error);
+                        recursiveExportNoteITEM(ref service, subFolder, destination, taskpath, ref error);
                     }
                     catch (Exception ex)
                     {
@@ -556,10 +556,10 @@ namespace office365lib
                 Write_trace("Error " + ex.ToString());
             }
         }
-        private static void ExportMIMEContact(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
+        private static void ExportMIMEContact(ref ExchangeService service, string destination, ref Folder folder, ref string error)
         {
-            Folder unencryptedFolder = Folder.Bind(service, folderid.Id);
-            string foldername = unencryptedFolder.DisplayName;
+            Folder boundFolder = Folder.Bind(service, folder.Id);
+            string foldername = boundFolder.DisplayName;
 
             ItemView iv = new ItemView(100);
             FindItemsResults<Item> results = null;
@@ -571,7 +571,7 @@ namespace office365lib
                     Write_trace("nErrorcount reached breaking ExportMIMEContact");
                     break;
                 }
-                results = folderid.FindItems(iv);
+                results = folder.FindItems(iv);
                 if (results.TotalCount <= 0)
                 {
                     Write_trace("Contact folder no items break");
@@ -595,7 +595,7 @@ namespace office365lib
                 if (itemResponse == null)
                 {
 
-                    Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, foldername, ref error);
+                    Exportonbatchfailure(ref service, ref folder, nextOffset, destination, foldername, ref error);
                 }
                 else
                 {
@@ -609,24 +609,24 @@ namespace office365lib
                                 string itemclass = item.ItemClass;
                                 if (itemclass.ToLower().Contains("ipm.stickynote"))
                                 {
-                                    Exportindividualnotes(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                    Exportindividualnotes(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                 }
                                 else if
                                     (itemclass.ToLower().Contains("ipm.appointment"))
                                 {
-                                    Exportindividualappointment(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                    Exportindividualappointment(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                 }
                                 else if (itemclass.ToLower().Contains("ipm.contact"))
                                 {
-                                    Exportindividualcontact(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                    Exportindividualcontact(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                 }
                                 else if (itemclass.ToLower().Contains("ipm.task"))
                                 {
-                                    Exportindividualtask(ref service, item, ref props, destination, folderid.DisplayName, ref error);
+                                    Exportindividualtask(ref service, item, ref props, destination, folder.DisplayName, ref error);
                                 }
                                 else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                 {
-                                    Exportindividualmeeting(ref service, item, ref props, destination, folderid.DisplayName, itemclass, ref error);
+                                    Exportindividualmeeting(ref service, item, ref props, destination, folder.DisplayName, itemclass, ref error);
                                 }
                                 else
                                 {
@@ -637,20 +637,20 @@ namespace office365lib
                                         EmailMessage em = (EmailMessage)item;
                                         if (em.Subject == null)
                                         {
-                                            writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, "No Subject", ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                         }
                                         else
                                         {
-                                            writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, item.Subject, ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                         }
 
                                     }
                                     catch (Exception ex)
                                     {
                                         if (item.Subject == null)
-                                            writemailbytearray(item.MimeContent.Content, "No Subject " + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, "No Subject " + itemclass.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
                                         else
-                                            writemailbytearray(item.MimeContent.Content, item.Subject + " " + itemclass.ToLower(), ".eml", destination, folderid.DisplayName, "", item.Id.UniqueId);
+                                            writemailbytearray(item.MimeContent.Content, item.Subject + " " + itemclass.ToLower(), ".eml", destination, folder.DisplayName, "", item.Id.UniqueId);
 
                                         error = ex.Message;
                                         Write_trace("unknown item in ExportMIMEcontact" + ex.ToString());
@@ -669,7 +669,7 @@ namespace office365lib
 
                     if (itemResponse.OverallResult == ServiceResult.Error)
                     {
-                        Exportonbatchfailure(ref service, ref folderid, nextOffset, destination, foldername, ref error);
+                        Exportonbatchfailure(ref service, ref folder, nextOffset, destination, foldername, ref error);
                     }
                 }
                 iv.Offset += results.Items.Count;
@@ -677,16 +677,16 @@ namespace office365lib
                 Write_trace("offset movement " + nextOffset.ToString());
             } while (results.MoreAvailable);
 
-            IEnumerable<Folder> listFolders = unencryptedFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
-            foreach (Folder unenSubFolder in listFolders)
+            IEnumerable<Folder> listFolders = boundFolder.FindFolders(new FolderView(int.MaxValue)).Folders;
+            foreach (Folder subFolder in listFolders)
             {
                 try
                 {
-                    string taskpath = unencryptedFolder.DisplayName + "/" + unenSubFolder.DisplayName;
+                    string taskpath = boundFolder.DisplayName + "/" + subFolder.DisplayName;
                     string foldertype = "";
                     try
                     {
-                        foldertype = unenSubFolder.FolderClass.ToString();
+                        foldertype = subFolder.FolderClass.ToString();
                     }
                     catch (Exception ex)
                     {
@@ -699,7 +699,7 @@ namespace office365lib
 
                     write_todestination(destination, taskpath, foldertype);
                     Write_trace("Entered backup mails for folder" + taskpath);
-                    recursiveExportMIMEContact(ref service, unenSubFolder, destination, taskpath, ref error);
+                    recursiveExportMIMEContact(ref service, subFolder, destination, taskpath, ref error);
                 }
                 catch (Exception ex)
                 {
