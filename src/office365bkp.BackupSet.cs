@@ -28,7 +28,6 @@ namespace office365lib
                 Write_trace("Entered recursiveExportMAIL for folder " + parentfolderdisplay);
 
 
-                ItemView viewX = new ItemView(100);
                 string ewsFolderPath = "";
                 string folderstate = null;
                 bool itemfailed = false;

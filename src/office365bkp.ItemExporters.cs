@@ -9,8 +9,6 @@ namespace office365lib
     {
         public static void Exportindividualcontact(ref ExchangeService service, Item item, ref PropertySet props, string destination, string displayname, ref string error)
         {
-            PropertySet propset = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.MimeContent });
-
             try
             {
                 string extendedproperties = "";

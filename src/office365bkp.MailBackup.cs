@@ -326,7 +326,7 @@ namespace office365lib
                     else if (contype.ToLower().Contains("ipm.contact"))
                     {
                         props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
-                        var contact = Contact.Bind(service, item.Id, props);
+                        Contact.Bind(service, item.Id, props);
                         Exportindividualcontact(ref service, item, ref props, destination_folder, folderpath, ref error);
                     }
                     else if (contype.ToLower().Contains("ipm.task"))
@@ -512,7 +512,6 @@ namespace office365lib
             {
 
                 Console.WriteLine("\nName: " + folder.DisplayName + "\n  Id: " + folder.Id);
-                string foldername = folder.DisplayName;
             var view = new ItemView(100);
 
                 FindItemsResults<Item> items = null;

@@ -696,7 +696,6 @@ namespace office365lib
                         {
                             try
                             {
-                                destination_temp.Substring(0, i);
                                 string name = destination_temp.Substring(i);
                                 sTotalfilepath = sTotalfilepath + "#" + name;
                             }
