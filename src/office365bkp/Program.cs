@@ -24,17 +24,17 @@ namespace office365bkp
             {
                 StringBuilder temp = new StringBuilder(255 * 10);
                 GetPrivateProfileString("Backup", "Linc", "", temp, 255 * 10, inifile+"\\backup.ini");
-                string dd = temp.ToString();
-                if (dd.Length > 0)
+                string lincvalue = temp.ToString();
+                if (lincvalue.Length > 0)
                 {
-                    string[] fileentry = dd.Split(new char[] { '#'});
+                    string[] fileentry = lincvalue.Split(new char[] { '#'});
                     if (fileentry.Length > 0)
                     {
-                        for (int i5 = 0; i5 < fileentry.Length; i5++)
+                        for (int i = 0; i < fileentry.Length; i++)
                         {
-                            if (fileentry[i5].Length > 0 && fileentry[i5] != "")
+                            if (fileentry[i].Length > 0 && fileentry[i] != "")
                             {
-                                listfile.Add(fileentry[i5]);
+                                listfile.Add(fileentry[i]);
                             }
                         }
                     }
@@ -110,10 +110,10 @@ namespace office365bkp
                                                 if(parts.Length == 2)
                                                 {
                                                     
-                                                    using (ZipFile zipz = ZipFile.Read(restoreedbfile))
+                                                    using (ZipFile archive = ZipFile.Read(restoreedbfile))
                                                     {
-                                                        zipz.FlattenFoldersOnExtract = true;
-                                                        zipz[parts[0]].Extract(restorefolder,ExtractExistingFileAction.OverwriteSilently);
+                                                        archive.FlattenFoldersOnExtract = true;
+                                                        archive[parts[0]].Extract(restorefolder,ExtractExistingFileAction.OverwriteSilently);
                                                         
                                                         if (File.Exists(restorefolder + "\\"+ parts[0]))
                                                         {
@@ -127,7 +127,7 @@ namespace office365bkp
                                                             }
                                                         }
                                                         
-                                                        zipz[parts[1]].Extract(restorefolder,ExtractExistingFileAction.OverwriteSilently);
+                                                        archive[parts[1]].Extract(restorefolder,ExtractExistingFileAction.OverwriteSilently);
                                                         if (File.Exists(restorefolder + "\\"+ parts[1]))
                                                         {
                                                             string restorefile = restorefolder + "\\" + parts[1];
