@@ -53,7 +53,7 @@ namespace office365lib
                 string folderstate1 = retVal.ToString();
                 if (folderstate1.Length > 0)
                 {
-                    folderstate = (string)folderstate1;
+                    folderstate = folderstate1;
                 }
                 else
                 {

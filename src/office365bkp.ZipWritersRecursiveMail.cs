@@ -249,7 +249,6 @@ namespace office365lib
                     {
                         Environment.Exit(1);
                     }
-                    nErrorcount = 5001;
                 }
                 Write_trace("Error in updating Zip" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + counter + mailformat);
             }
@@ -293,7 +292,6 @@ namespace office365lib
                             {
                                 Environment.Exit(1);
                             }
-                            nErrorcount = 5001;
                         }
                         Write_trace("Error in write_todestination inside" + ex.ToString());
                     }
